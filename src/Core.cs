@@ -3,15 +3,9 @@ using BoneLib;
 using BoneLib.Notifications;
 using HarmonyLib;
 using Il2CppSLZ.Marrow;
-using Il2CppSLZ.Marrow.Data;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
-using Il2CppInterop.Runtime.Injection;
-using Il2CppInterop.Runtime.InteropTypes.Fields;
-using Il2CppInterop.Runtime.Runtime;
-using Il2CppInterop.Runtime.Attributes;
 using System;
 using System.Collections.Generic;
 using Object = UnityEngine.Object;
@@ -43,7 +37,23 @@ public sealed class RigBodies
     }
 
     public bool IsHand(Rigidbody rb) => rb == HandL || rb == HandR;
+
+    /// <summary>The cached body list, rebuilt when missing, built for another rig or older than RefreshInterval.</summary>
+    public static RigBodies Get(PhysicsRig pr, ref RigBodies cache)
+    {
+        if (cache == null || cache._rig != pr.Pointer || Time.time - cache._builtAt > RefreshInterval)
+        {
+            cache ??= new RigBodies();
+            cache.Build(pr);
+        }
+        return cache;
+    }
 }
+
+public enum ServerRole { Offline, Host, Client }
+
+/// <summary>Travels as a byte in the server policy packet.</summary>
+public enum ServerRule : byte { Default, PlayerChoice, ForceOn, ForceOff }
 
 /// <summary>A frame counter for spreading heavy work (Performance Mode doubles the probe interval).</summary>
 public static class PerfTick
@@ -229,7 +239,7 @@ public static class ServerPolicy
         _clientTime = 0f;
     }
 
-    internal static void Notify(string title, string message, NotificationType type)
+    internal static void Notify(string title, string message, NotificationType type = NotificationType.Information)
     {
         Main.Log.Msg(message);
         _pending.Enqueue(new Notification
@@ -595,7 +605,7 @@ public static class LegFriction
     static void Swap(Rigidbody rb, State s)
     {
         if (rb == null) return;
-        Collider[] cols = LimbClearance.CollidersOf(rb);
+        Collider[] cols = LimbClearance.CollidersOf(rb).ToArray();
         for (int i = 0; i < cols.Length; i++)
         {
             Collider col = cols[i];

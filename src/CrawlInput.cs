@@ -58,6 +58,44 @@ public static class CrawlInput
         return p;
     }
 
+    /// <summary>
+    /// Per-hand A edges: a press starts the hold; a release before HoldThreshold latches a tap, a
+    /// longer one latches a pounce with the charge reached (a tap when pounce is off).
+    /// </summary>
+    internal static void FeedA(bool isLeft, bool pressed)
+    {
+        bool prev = isLeft ? _prevLeftA : _prevRightA;
+        if (isLeft) _prevLeftA = pressed; else _prevRightA = pressed;
+        if (pressed && !prev)
+        {
+            _aDownTime = Time.time;
+        }
+        else if (!pressed && prev && _aDownTime >= 0f)
+        {
+            bool pounce = Time.time - _aDownTime >= HoldThreshold && CrawlSettings.PounceEnabled.Value && ServerPolicy.PounceAllowed;
+            if (pounce) { _pounceCharge = ChargeFraction; _pounceLatch = true; }
+            else _tapLatch = true;
+            _aDownTime = -1f;
+        }
+    }
+
+    internal static void FeedGrabButton(bool isLeft, bool pressed)
+    {
+        bool prev = isLeft ? _prevGrabL : _prevGrabR;
+        if (isLeft) _prevGrabL = pressed; else _prevGrabR = pressed;
+        if (pressed && !prev) _grabLatch = true;
+    }
+
+    internal static void FeedBiteButton(bool isLeft, bool pressed)
+    {
+        bool prev = isLeft ? _prevBiteL : _prevBiteR;
+        if (isLeft) _prevBiteL = pressed; else _prevBiteR = pressed;
+        if (pressed && !prev)
+        {
+            if (isLeft) _biteLatchL = true; else _biteLatchR = true;
+        }
+    }
+
     internal static void FeedLeapButton(bool pressed)
     {
         // Latches only on the rising edge. ClearButtons does not reset _prevLeap, so a press held

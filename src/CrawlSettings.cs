@@ -219,3 +219,19 @@ public static class CrawlSettings
     /// </summary>
     public static void Save() => _cat?.SaveToFile(false);
 }
+
+public enum LatchMode { Grip, GripOverWall }
+
+public enum CornerMode { StickAndGrip, GripOnly, StickOnly }
+
+public enum GrabButtonMode { MoveStickClick, TurnStickClick, BOrY, Off }
+
+public enum BiteButtonMode { EitherTrigger, LeftTrigger, RightTrigger, BOrY }
+
+public enum BarPosition { Hud, Wrist }
+
+/// <summary>BothTriggers is the Headbite summary's name for pulling both triggers, the same value as TriggerPull.</summary>
+public enum BiteInputMode { TriggerPull, TriggersOrThrust, BothTriggers = TriggerPull }
+
+/// <summary>Damage sends the Player Damage setting; Kill sends a lethal 1000.</summary>
+public enum BitePlayerMode { Off, Kill, Damage }

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using LabFusion.Entities;
 using LabFusion.Network;
-using Il2CppInterop.Runtime;
 using Il2CppSLZ.Marrow;
-using Il2CppSLZ.Marrow.Interaction;
 using UnityEngine;
 
 namespace XenoCrawler

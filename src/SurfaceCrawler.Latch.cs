@@ -2,7 +2,6 @@ using System.Linq;
 using BoneLib;
 using Il2CppSLZ.Marrow;
 using UnityEngine;
-using XenoCrawler.Compat;
 
 namespace XenoCrawler;
 

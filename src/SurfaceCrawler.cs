@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Il2CppSLZ.Marrow;
 using UnityEngine;
 using BoneLib;
-using XenoCrawler.Compat;
 using Player = BoneLib.Player;
 
 namespace XenoCrawler;
