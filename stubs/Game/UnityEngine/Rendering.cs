@@ -1,0 +1,165 @@
+// Stand-in for Unity's engine API: rendering (Mesh, MeshFilter, Renderer, Material, Shader, Light, RenderSettings).
+// Nothing is drawn; each piece only holds its values.
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode
+    {
+        Off = 0,
+        On = 1,
+        TwoSided = 2,
+        ShadowsOnly = 3,
+    }
+
+    public enum CompareFunction
+    {
+        Disabled = 0,
+        Never = 1,
+        Less = 2,
+        Equal = 3,
+        LessEqual = 4,
+        Greater = 5,
+        NotEqual = 6,
+        GreaterEqual = 7,
+        Always = 8,
+    }
+}
+
+namespace UnityEngine
+{
+    public class Mesh : Object
+    {
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public int[] triangles { get; set; } = new int[0];
+        public Vector2[] uv { get; set; } = new Vector2[0];
+        public Bounds bounds { get; set; }
+
+        public void RecalculateBounds()
+        {
+            if (vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(vertices[0], Vector3.zero);
+            foreach (var v in vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+
+        internal static Mesh UnitCube()
+        {
+            var m = new Mesh { name = "Cube" };
+            var verts = new List<Vector3>();
+            for (int i = 0; i < 8; i++)
+                verts.Add(new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f));
+            m.vertices = verts.ToArray();
+            m.triangles = new[] { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3 };
+            m.RecalculateBounds();
+            return m;
+        }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+
+    public class Renderer : Component
+    {
+        Material _material;
+        bool _instanced;
+
+        public bool enabled { get; set; } = true;
+
+        public Material sharedMaterial
+        {
+            get => _material;
+            set { _material = value; _instanced = false; }
+        }
+
+        /// <summary>This renderer's own copy of the shared material, made on first use (as Unity).</summary>
+        public Material material
+        {
+            get
+            {
+                if (!_instanced)
+                {
+                    _material = _material != null ? new Material(_material) : new Material(Shader.Find("Standard"));
+                    _instanced = true;
+                }
+                return _material;
+            }
+            set { _material = value; _instanced = true; }
+        }
+    }
+
+    public class MeshRenderer : Renderer
+    {
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+    }
+
+    public class Shader : Object
+    {
+        static readonly Dictionary<string, Shader> _found = new();
+
+        /// <summary>Every name gives a shader (the same one each time).</summary>
+        public static Shader Find(string name)
+        {
+            if (!_found.TryGetValue(name, out var s) || s == null)
+                _found[name] = s = new Shader { name = name };
+            return s;
+        }
+    }
+
+    public class Material : Object
+    {
+        readonly Dictionary<string, Color> _colors = new();
+        readonly Dictionary<string, int> _ints = new();
+
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = 2000;
+
+        public Material(Shader shader)
+        {
+            this.shader = shader;
+            name = shader != null ? shader.name : "";
+        }
+
+        public Material(Material source)
+        {
+            shader = source.shader;
+            name = source.name;
+            renderQueue = source.renderQueue;
+            _colors = new Dictionary<string, Color>(source._colors);
+            _ints = new Dictionary<string, int>(source._ints);
+        }
+
+        /// <summary>The "_Color" property (or "_BaseColor" when only that was set); white when neither.</summary>
+        public Color color
+        {
+            get => _colors.TryGetValue("_Color", out var c) || _colors.TryGetValue("_BaseColor", out c) ? c : Color.white;
+            set => _colors["_Color"] = value;
+        }
+
+        /// <summary>The colour properties every stood-in shader has, and anything set.</summary>
+        public bool HasProperty(string name) =>
+            name == "_Color" || name == "_BaseColor" || _colors.ContainsKey(name) || _ints.ContainsKey(name);
+
+        public void SetColor(string name, Color value) => _colors[name] = value;
+        public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : Color.white;
+        public void SetInt(string name, int value) => _ints[name] = value;
+        public int GetInt(string name) => _ints.TryGetValue(name, out var v) ? v : 0;
+    }
+
+    public class Light : Behaviour
+    {
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public Color color { get; set; } = Color.white;
+    }
+
+    public static class RenderSettings
+    {
+        public static Color ambientLight { get; set; } = Color.black;
+    }
+}
