@@ -20,8 +20,8 @@ public static class ControllerInputPatch
 
         var isLeft = Player.LeftController != null && __instance.Pointer == Player.LeftController.Pointer;
         bool swap = CrawlSettings.SwapSticks.Value;
-        // Hand XOR swap: by default the right hand moves and the left turns.
-        bool rightRaw = isLeft != swap; // true when this OpenController drives the move stick
+        // Right hand unless swapped: by default the right hand moves and the left turns.
+        bool rightRaw = isLeft == swap; // true when this OpenController drives the move stick
         var grabMode = CrawlSettings.GrabButton.Value;
         bool grabUsesMoveClick = grabMode == GrabButtonMode.MoveStickClick && rightRaw ||
                                  grabMode == GrabButtonMode.TurnStickClick && !rightRaw;

@@ -57,7 +57,7 @@ public static partial class SurfaceCrawler
     /// Does nothing when not attached. pushOff pushes along SurfaceUp by DropPush plus extraPush;
     /// calm removes 85% of the pelvis velocity from every body.
     /// </summary>
-    public static void ForceDetach(bool pushOff, float extraPush = 0f, bool calm = false)
+    public static void ForceDetach(bool pushOff = false, float extraPush = 0f, bool calm = false)
     {
         if (!IsAttached)
             return;
