@@ -166,7 +166,9 @@ static class Program
                 Menu(rest);
                 break;
             case "level":
+                // A reload starts the level again: the rig is back at its spawn point.
                 Hooking.FireLevelUnloaded();
+                if (_rig != null) PlacePlayer(_spawn);
                 Hooking.FireLevelLoaded(new LevelInfo("Level"));
                 break;
             case "die":
@@ -213,8 +215,11 @@ static class Program
         }
     }
 
+    static Vector3 _spawn;
+
     static void PlacePlayer(Vector3 feet)
     {
+        _spawn = feet;
         if (_rig != null)
         {
             _rig.Teleport(feet);
