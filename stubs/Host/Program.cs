@@ -406,6 +406,8 @@ static class Program
             Say($"playspace up {Fmt(_rig.Playspace.up)}");
             Say($"hand L holds {Name(_rig.LeftHand.AttachedObject)}");
             Say($"hand R holds {Name(_rig.RightHand.AttachedObject)}");
+            var rc = _rig.RightController;
+            Say($"game sees move stick ({rc._thumbstickAxis.x.ToString("F2", Inv)}, {rc._thumbstickAxis.y.ToString("F2", Inv)}) A {rc._aButton || _rig.LeftController._aButton}");
         }
         for (int i = 0; i < _npcs.Count; i++)
         {
@@ -427,7 +429,9 @@ static class Program
             for (var p = t.parent; p != null; p = p.parent) path = p.name + "/" + path;
             var r = t.GetComponent<Renderer>();
             var colour = r != null && r.sharedMaterial != null ? Fmt(r.sharedMaterial.color) : "none";
-            Say($"find {path} pos {Fmt(t.position)} scale {Fmt(t.lossyScale)} colour {colour}");
+            var col = t.GetComponent<Collider>();
+            var material = col != null && col.sharedMaterial != null ? " material " + col.sharedMaterial.name : "";
+            Say($"find {path} pos {Fmt(t.position)} scale {Fmt(t.lossyScale)} colour {colour}{material}");
         }
         if (!any) Say($"find {name}: none");
     }
