@@ -19,9 +19,10 @@ public static class HostRun
 
     public static string Run(string script, bool fusion = false, string folder = null)
     {
+        string dir = folder ?? NewFolder();
         var psi = new ProcessStartInfo("dotnet")
         {
-            WorkingDirectory = folder ?? NewFolder(),
+            WorkingDirectory = dir,
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
@@ -35,6 +36,7 @@ public static class HostRun
         string output = p.StandardOutput.ReadToEnd();
         Assert.True(p.WaitForExit(120_000), "host did not finish");
         Assert.True(p.ExitCode == 0, "host failed: " + err.Result + output);
+        if (folder == null) Directory.Delete(dir, true);
         return output;
     }
 }
