@@ -192,6 +192,84 @@ public class CrawlTests
         Assert.True(Count(o, "find XenoCrawler_DebugRay pos") >= 3);
     }
 
+    // Attached, aimed at nothing and over nobody, each button pressed in turn (right click, left click, B and Y
+    // together): what it did (a grab press says "Nobody below", a leap press "No wall or ceiling") and whether
+    // the game still saw it.
+    [Theory]
+    [InlineData("MoveStickClick", "grab False", "leap False", "- True")]
+    [InlineData("TurnStickClick", "leap False", "grab False", "- True")]
+    [InlineData("BOrY", "- True", "leap False", "grab False")]
+    [InlineData("Off", "- True", "leap False", "- True")]
+    public void GrabAndLeapButtons_FollowGrabButton_ClaimedOnesHiddenFromTheGameWhileAttached(string mode, string right, string left, string by)
+    {
+        string o = Run($"menu Xeno Crawler/Xenomorph/Grab Button {mode}\n" + Room + Latch + "look 0 0\nstep 2\n" +
+                       "press R stick 1\nstep 2\nwhere\npress R stick 0\nstep 2\npress L stick 1\nstep 2\nwhere\npress L stick 0\nstep 2\n" +
+                       "press R b 1\npress L b 1\nstep 2\nwhere\npress R b 0\npress L b 0\n");
+        var seg = Regex.Split(o, @"> press \w \w+ 0\n");
+        string Did(string s, int flag)
+        {
+            string act = s.Contains("Nobody below you to grab.") ? "grab" : s.Contains("No wall or ceiling there to leap to.") ? "leap" : "-";
+            var seen = Regex.Match(s, "clicks L (\\w+) R (\\w+) Y (\\w+) B (\\w+)").Groups;
+            if (flag == 3) Assert.Equal(seen[3].Value, seen[4].Value);
+            return act + " " + seen[flag].Value;
+        }
+        Assert.Equal(right, Did(seg[0], 2));
+        Assert.Equal(left, Did(seg[1], 1));
+        Assert.Equal(by, Did(seg[2], 3));
+    }
+
+    [Fact]
+    public void BiteButton_OneTriggerOrBY_BYDroppedWhenGrabUsesIt_LeftToTheGameDetached()
+    {
+        // On the floor, nobody in front: each bite that fires costs 20 stamina.
+        const string show = "menu Xeno Crawler/Stamina & Light/Show Stamina & Light\nstep 15\n";
+        static string Press(string side, string button) => $"press {side} {button} 1\nstep 2\npress {side} {button} 0\n" + show;
+        string o = Run("menu Xeno Crawler/Headbite/Cooldown (s) 0.25\nmenu Xeno Crawler/Headbite/Stamina Cost 20\n" +
+                       "box 0 -0.5 0 20 1 20\nplayer 0 0 0\nstep 20\nmenu Xeno Crawler/Headbite/Bite Button LeftTrigger\n" +
+                       Press("R", "trigger") + Press("L", "trigger") + "menu Xeno Crawler/Headbite/Bite Button BOrY\n" +
+                       Press("L", "trigger") + "press R b 1\nstep 2\nwhere\npress R b 0\n" + show + Press("L", "b") +
+                       "menu Xeno Crawler/Xenomorph/Grab Button BOrY\n" + Press("R", "b"));
+        var shown = Regex.Matches(o, @"\[Notice\] XenoCrawler: Stamina (\d+)/100").Select(m => int.Parse(m.Groups[1].Value));
+        Assert.Equal(new[] { 100, 80, 80, 60, 40, 40 }, shown);
+        // Detached, B is left to the game although it bites.
+        Assert.Contains("Y False B True", o);
+    }
+
+    [Fact]
+    public void ForcedGrip_TheGameSeesAFullGripWhileTheGrabButtonHoldsAnNpc()
+    {
+        const string grab = "press R stick 1\nstep 2\npress R stick 0\n";
+        string o = Run(Room + Latch + "look 90 60\nstick R 0 1\nstep 120\nstick R 0 0\nstep 50\nlook 90 0\nstep 10\n" +
+                       "npc -0.7 0 0\nstep 20\n" + grab + "step 150\nwhere\n" + grab + "step 20\nwhere\n");
+        Assert.Contains("Descend grab: holding NPC (hand grab)", o);
+        // The player's grip is 0 all along.
+        var grips = Regex.Matches(o, @"grip L ([\d.]+) R ([\d.]+)").Select(m => m.Groups[2].Value);
+        Assert.Equal(new[] { "1.00", "0.00" }, grips);
+    }
+
+    [Fact]
+    public void Latch_GripMode_AHandHoldingTheWallLatches_NotWithinTheCooldownAfterADrop()
+    {
+        // Close to the wall, no stick: a grip with the hand short of the wall does nothing; reached to it, the
+        // game's grab holds the wall and that latches. An A tap drops; the held grip latches again only after
+        // the drop's cooldown.
+        string o = Run(Room + "player 4.4 0 0\nlook 90 0\nstep 20\ngrip R 1\nstep 20\n" + LogState +
+                       "hand R 0.25 -0.3 0.7\nstep 20\nwhere\n" + Tap + "step 8\n" + LogState + "step 30\n" + LogState);
+        Assert.Contains("hand R holds Box", o);
+        Assert.Equal(new[] { "False", "False", "True" }, Regex.Matches(o, "Attached=(True|False)").Select(m => m.Groups[1].Value));
+        Assert.Equal(2, Count(o, "Attached to surface (normal (-1.00, 0.00, 0.00))"));
+    }
+
+    [Fact]
+    public void Crawl_PastTheWallsEdge_HoldsOnThroughTheGrace_ThenLetsGo()
+    {
+        // A wall 2 m wide (z from -1 to 1), crawled along sideways off its end.
+        string o = Run(Room.Replace("box 5.5 2.5 0 1 7 20", "box 5.5 2.5 0 1 7 2") + Latch +
+                       "stick R 0.9 0\nstep 55\nwhere\n" + LogState + "step 35\n" + LogState);
+        Assert.True(Vecs(o, "pelvis")[0][2] < -1.8f);
+        Assert.Equal(new[] { "True", "False" }, Regex.Matches(o, "Attached=(True|False)").Select(m => m.Groups[1].Value));
+    }
+
     // Rules the jobs rest on.
 
     [Fact]

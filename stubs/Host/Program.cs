@@ -407,7 +407,10 @@ static class Program
             Say($"hand L holds {Name(_rig.LeftHand.AttachedObject)}");
             Say($"hand R holds {Name(_rig.RightHand.AttachedObject)}");
             var rc = _rig.RightController;
-            Say($"game sees move stick ({rc._thumbstickAxis.x.ToString("F2", Inv)}, {rc._thumbstickAxis.y.ToString("F2", Inv)}) A {rc._aButton || _rig.LeftController._aButton}");
+            var lc = _rig.LeftController;
+            Say($"game sees move stick ({rc._thumbstickAxis.x.ToString("F2", Inv)}, {rc._thumbstickAxis.y.ToString("F2", Inv)}) A {rc._aButton || lc._aButton}" +
+                $" clicks L {lc._thumbstick} R {rc._thumbstick} Y {lc._bButton} B {rc._bButton}" +
+                $" grip L {lc._solvedGrip.ToString("F2", Inv)} R {rc._solvedGrip.ToString("F2", Inv)}");
         }
         for (int i = 0; i < _npcs.Count; i++)
         {
