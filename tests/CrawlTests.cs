@@ -261,13 +261,20 @@ public class CrawlTests
     }
 
     [Fact]
-    public void Crawl_PastTheWallsEdge_HoldsOnThroughTheGrace_ThenLetsGo()
+    public void Crawl_SidewaysPastAPillarsEdge_TurnsOntoItsSide_OffAThinPlatesEnd_LetsGoAfterTheGrace()
     {
-        // A wall 2 m wide (z from -1 to 1), crawled along sideways off its end.
-        string o = Run(Room.Replace("box 5.5 2.5 0 1 7 20", "box 5.5 2.5 0 1 7 2") + Latch +
-                       "stick R 0.9 0\nstep 55\nwhere\n" + LogState + "step 35\n" + LogState);
-        Assert.True(Vecs(o, "pelvis")[0][2] < -1.8f);
-        Assert.Equal(new[] { "True", "False" }, Regex.Matches(o, "Attached=(True|False)").Select(m => m.Groups[1].Value));
+        // A pillar 2 m wide (z from -1 to 1) and 4 m deep (x from 5 to 9), crawled along sideways round its edge.
+        string pillar = Run(Room.Replace("box 5.5 2.5 0 1 7 20", "box 7 2.5 0 4 7 2") + Latch + "stick R 0.9 0\nstep 100\nwhere\n" + LogState);
+        var up = Vecs(pillar, "Up=").Last();
+        Assert.True(up[2] < -0.99f, "Up " + string.Join(",", up));
+        Assert.True(Vecs(pillar, "pelvis")[0][0] > 6f);
+        Assert.Contains("Attached=True", pillar);
+
+        // A plate 10 cm thick: past its end no face is in reach; it holds on through the grace, then lets go.
+        string plate = Run(Room.Replace("box 5.5 2.5 0 1 7 20", "box 5.05 2.5 0 0.1 7 2") + Latch +
+                           "stick R 0.9 0\nstep 60\nwhere\n" + LogState + "step 30\n" + LogState);
+        Assert.True(Vecs(plate, "pelvis")[0][2] < -1.8f);
+        Assert.Equal(new[] { "True", "False" }, Regex.Matches(plate, "Attached=(True|False)").Select(m => m.Groups[1].Value));
     }
 
     // Rules the jobs rest on.

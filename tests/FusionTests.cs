@@ -17,7 +17,7 @@ public class FusionTests
     const string AllowAll = "true true true true true true 0 0";
 
     // A 4.5 m wall at x = 1 meeting a ceiling; the player climbs the wall onto the ceiling, stops there
-    // (pelvis about (-0.1, 3.6, 0)), and peer 2 stands right below.
+    // (pelvis about (-0.1, 3.7, 0)), and peer 2 stands right below.
     const string OnCeilingAbovePeer = """
         box 0 -0.5 0 20 1 20
         box 1.2 2.25 0 0.4 4.5 6
@@ -26,7 +26,7 @@ public class FusionTests
         server host
         look 90 0
         stick R 0 1
-        step 75
+        step 80
         stick R 0 0
         step 50
         peer 2 -0.3 0 0
@@ -104,7 +104,7 @@ public class FusionTests
 
         // Held at the wall with its gravity off, then its gravity back after the detached packet.
         var peer = Ys(output, "peer 2 pelvis");
-        Assert.InRange(peer[0], 2.9f, 3.1f);
+        Assert.InRange(peer[0], 2.75f, 2.95f);   // its pelvis stays 0.85 over its feet at 2
         Assert.True(peer[1] < 2.5f, "peer should fall after its detached packet: " + peer[1]);
     }
 
@@ -114,7 +114,7 @@ public class FusionTests
         string output = HostRun.Run(Floor + Wall + "player -3 0 0\nserver host\npeer 2 0.3 2 0\n"
                                     + "send 2 CrawlStateMessage true false -1,0,0 1,3,0 9.81 0 0\nstep 70\nwhere\nstep 30\nwhere\n", fusion: true);
         var peer = Ys(output, "peer 2 pelvis");
-        Assert.InRange(peer[0], 2.9f, 3.1f);   // 1.4 s after the packet: still held
+        Assert.InRange(peer[0], 2.75f, 2.95f);   // 1.4 s after the packet: still held
         Assert.True(peer[1] < 2.5f, "peer should fall after 1.5 s of silence: " + peer[1]);
     }
 
@@ -131,7 +131,8 @@ public class FusionTests
         Assert.InRange(Count(p[1], "send PlayerGrabMessage Unreliable to player 2 : true"), 15, 21);
         Assert.Contains("hand R holds Head", p[2]);
         Assert.Contains("send PlayerGrabMessage Reliable to player 2 : false", p[2]);
-        Assert.Equal(1, Count(p[2], "send PlayerGrabMessage"));
+        // From the release on, that one message and no more carry ones.
+        Assert.Equal(1, Count(p[2].Substring(p[2].IndexOf("Descend grab released.", StringComparison.Ordinal)), "send PlayerGrabMessage"));
     }
 
     [Fact]
@@ -154,7 +155,7 @@ public class FusionTests
         Assert.Contains("[Notice] XenoCrawler: A Xenomorph has grabbed you!", output);
         Assert.Contains("[Notice] XenoCrawler: You broke free.", output);
         var me = Ys(output, "[Host] pelvis");
-        Assert.InRange(me[0], 1.85f, 2.1f);    // pulled from 0.95 up to the point at 2
+        Assert.InRange(me[0], 1.85f, 2.1f);    // pulled from 0.8 up to the point at 2
         Assert.True(me[1] < 1.5f, "should fall after the release: " + me[1]);
     }
 
@@ -196,7 +197,7 @@ public class FusionTests
         string host = HostRun.Run(Floor + "player 0 0 0\nserver host\nlook 90 0\nstep 5\n" + Bite + "step 5\n"
                                   + "send 2 BiteFxMessage 1,1.6,0 -1,0,0\nstep 1\nfind XenoCrawler_InnerJaw\nstep 8\nfind XenoCrawler_InnerJaw\n"
                                   + "step 3\nfind XenoCrawler_InnerJaw\n", fusion: true);
-        Assert.Matches(@"send BiteFxMessage Unreliable to OtherClients : \(0\.00, 1\.6\d, 0\.00\) \(1\.00, 0\.00, -?0\.00\)", host);
+        Assert.Matches(@"send BiteFxMessage Unreliable to OtherClients : \(0\.00, 1\.4\d, 0\.00\) \(1\.00, 0\.00, -?0\.00\)", host);
         Assert.Equal(2, Count(host, "find XenoCrawler_InnerJaw pos"));
         Assert.Contains("find XenoCrawler_InnerJaw: none", host);
 

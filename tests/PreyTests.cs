@@ -10,7 +10,7 @@ namespace XenoCrawler.Tests;
 public class PreyTests
 {
     // A dark room with a 4.5 m ceiling; the player walks into the wall at z = 3, climbs it with the
-    // head tilted up and rests on the ceiling near (0, 3.6, 1), looking along it.
+    // head tilted up and rests on the ceiling near (0, 3.7, 1.55), looking along it.
     const string Ceiling = """
         box 0 -0.5 0 100 1 100
         box 0 5 0 100 1 100
@@ -82,7 +82,7 @@ public class PreyTests
     [Fact]
     public void AmbushGrab_GripPressNearNpc_DescendsHoldsAndLetsGoWithTheGrip()
     {
-        string o = HostRun.Run(Ceiling + "npc 0 0 1.3\nhand R 0.1 0.6 0.3\nstep 10\ngrip R 1\nstep 80\nwhere\nstep 70\nwhere\n"
+        string o = HostRun.Run(Ceiling + "npc 0 0 1.8\nhand R 0.1 0.6 0.3\nstep 10\ngrip R 1\nstep 80\nwhere\nstep 70\nwhere\n"
                                + "grip R 0\nstep 80\nwhere\n");
         Assert.Contains("Descend grab: lowering toward NPC", o);
         Assert.Contains("Descend grab: holding NPC (hand grab)", o);

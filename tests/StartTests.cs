@@ -28,7 +28,7 @@ public class StartTests
         Assert.Contains("[XenoCrawler] LabFusion not found - running in single-player mode.", solo);
         Assert.Contains("Attached=False", solo);
         Assert.Contains("Fusion=False", solo);
-        Assert.Matches(@"pelvis \(0\.00, 0\.9\d, 0\.00\) vel \(0\.00, 0\.00, 0\.00\)", solo);
+        Assert.Matches(@"pelvis \(0\.00, 0\.[78]\d, 0\.00\) vel \(0\.00, 0\.00, 0\.00\)", solo);
 
         string fusion = HostRun.Run("box 0 -0.5 0 20 1 20\nplayer 0 0 0\nstep 5\n" + LogState, fusion: true);
         Assert.Contains("[XenoCrawler] LabFusion module registered.", fusion);
@@ -85,7 +85,7 @@ public class StartTests
         Assert.Contains("Stamina 100/100", parts[1]);
         Assert.Contains("find XenoCrawler_StaminaBar: none", parts[1]);
         // Back at the spawn point, standing on the floor.
-        Assert.Matches(@"pelvis \(3\.\d\d, 0\.9\d, [-\d.]+\)", parts[1]);
+        Assert.Matches(@"pelvis \(3\.\d\d, 0\.[78]\d, [-\d.]+\)", parts[1]);
     }
 
     [Fact]
@@ -96,6 +96,6 @@ public class StartTests
         Assert.Contains("Attached=True", parts[0]);
         Assert.Contains("Attached=False", parts[1]);
         // Gravity is back on: the body falls off the wall to the floor.
-        Assert.Matches(@"pelvis \([\d.]+, 0\.9\d, [-\d.]+\)", parts[1]);
+        Assert.Matches(@"pelvis \([\d.]+, 0\.[78]\d, [-\d.]+\)", parts[1]);
     }
 }

@@ -22,7 +22,7 @@ static class Program
     const float Dt = 0.02f;
     const float WalkSpeed = 2.5f;
     const float HandSpeed = 20f;
-    static readonly Vector3 HeadRest = new Vector3(0f, 1.65f, 0f);
+    static readonly Vector3 HeadRest = new Vector3(0f, Rig.PelvisHeight + 0.65f, 0f);
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     static bool _fusion;
@@ -336,7 +336,7 @@ static class Program
     static void FollowHead()
     {
         var root = _rig.Playspace;
-        root.position = _rig.Pelvis.position - root.rotation * new Vector3(0f, 1f, 0f);
+        root.position = _rig.Pelvis.position - root.rotation * new Vector3(0f, Rig.PelvisHeight, 0f);
         _rig.Headset.localPosition = HeadRest + _lean;
         _rig.Headset.localRotation = Quaternion.Euler(-_pitch, _yaw, 0f);
         var head = _rig.Headset;

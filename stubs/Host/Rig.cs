@@ -19,6 +19,9 @@ sealed class Limb
 
 sealed class Rig
 {
+    // Pelvis height above the feet point when standing.
+    public const float PelvisHeight = 0.85f;
+
     public const int Layer = 8;          // not in the mod's surface mask
     public const float Stiffness = 10000f;
     public const float MaxAccel = 200f;
@@ -50,11 +53,11 @@ sealed class Rig
         rig.PhysRig = pr;
         rig.Manager.physicsRig = pr;
 
-        var pelvisPos = feet + new Vector3(0f, 1f, 0f);
+        var pelvisPos = feet + new Vector3(0f, PelvisHeight, 0f);
         rig.Pelvis = Body("Pelvis", physGo.transform, pelvisPos, new Vector3(0.35f, 0.3f, 0.25f), 10f);
         rig.Feet = Body("Feet", physGo.transform, feet + new Vector3(0f, 0.1f, 0f), new Vector3(0.3f, 0.2f, 0.3f), 3f);
-        rig.Knee = Body("Knee", physGo.transform, feet + new Vector3(0f, 0.5f, 0f), new Vector3(0.2f, 0.3f, 0.2f), 3f);
-        rig.Head = Body("Head", physGo.transform, feet + new Vector3(0f, 1.65f, 0f), new Vector3(0.22f, 0.22f, 0.22f), 3f);
+        rig.Knee = Body("Knee", physGo.transform, pelvisPos + new Vector3(0f, -0.4f, 0f), new Vector3(0.2f, 0.3f, 0.2f), 3f);
+        rig.Head = Body("Head", physGo.transform, pelvisPos + new Vector3(0f, 0.65f, 0f), new Vector3(0.22f, 0.22f, 0.22f), 3f);
         rig.HandL = Body("HandL", physGo.transform, pelvisPos + new Vector3(-0.3f, 0f, 0f), new Vector3(0.1f, 0.1f, 0.1f), 1f);
         rig.HandR = Body("HandR", physGo.transform, pelvisPos + new Vector3(0.3f, 0f, 0f), new Vector3(0.1f, 0.1f, 0.1f), 1f);
         rig.HandL.useGravity = rig.HandR.useGravity = false;
@@ -64,8 +67,8 @@ sealed class Rig
         foreach (var rb in new[] { rig.Pelvis, rig.Feet, rig.Knee, rig.Head })
             rb.gameObject.AddComponent<Grip>();
 
-        rig.Limbs.Add(new Limb { Body = rig.Feet, Rest = new Vector3(0f, -0.9f, 0f) });
-        rig.Limbs.Add(new Limb { Body = rig.Knee, Rest = new Vector3(0f, -0.5f, 0f) });
+        rig.Limbs.Add(new Limb { Body = rig.Feet, Rest = new Vector3(0f, 0.1f - PelvisHeight, 0f) });
+        rig.Limbs.Add(new Limb { Body = rig.Knee, Rest = new Vector3(0f, -0.4f, 0f) });
         rig.Limbs.Add(new Limb { Body = rig.Head, Rest = new Vector3(0f, 0.65f, 0f) });
         if (!withControllers)
         {
@@ -106,7 +109,7 @@ sealed class Rig
         ControllerRig.vrRoot = playspace;
 
         var headset = Child("Headset", Playspace);
-        headset.transform.localPosition = new Vector3(0f, 1.65f, 0f);
+        headset.transform.localPosition = new Vector3(0f, PelvisHeight + 0.65f, 0f);
         Headset = headset.transform;
         ControllerRig.headset = Headset;
         ControllerRig.m_head = Headset;
@@ -149,7 +152,7 @@ sealed class Rig
     // A later `player` line: the whole rig stands at the new point, at rest.
     public void Teleport(Vector3 feet)
     {
-        var pelvis = feet + Frame * new Vector3(0f, 1f, 0f);
+        var pelvis = feet + Frame * new Vector3(0f, PelvisHeight, 0f);
         Place(Pelvis, pelvis);
         foreach (var limb in Limbs)
             Place(limb.Body, pelvis + Frame * limb.Rest);
