@@ -22,7 +22,7 @@ static class Program
     const float Dt = 0.02f;
     const float WalkSpeed = 2.5f;
     const float HandSpeed = 20f;
-    static readonly Vector3 HeadRest = new Vector3(0f, Rig.PelvisHeight + 0.65f, 0f);
+    static readonly Vector3 HeadRest = new Vector3(0f, Rig.PelvisHeight, 0f) + Rig.HeadRest;
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     static bool _fusion;
@@ -243,7 +243,6 @@ static class Program
     static void Step()
     {
         Time.time += Dt;
-        Time.fixedDeltaTime = Dt;
         Call("OnFixedUpdate", _mod.OnFixedUpdate);
         if (_rig != null) Walk();
         Joints();

@@ -21,6 +21,10 @@ sealed class Rig
 {
     // Pelvis height above the feet point when standing.
     public const float PelvisHeight = 0.85f;
+    // Where each limb rests from the pelvis, in the rig's axes.
+    static readonly Vector3 FeetRest = new Vector3(0f, 0.1f - PelvisHeight, 0f), KneeRest = new Vector3(0f, -0.4f, 0f);
+    public static readonly Vector3 HeadRest = new Vector3(0f, 0.65f, 0f);
+    static readonly Vector3 HandRestL = new Vector3(-0.3f, 0f, 0f), HandRestR = new Vector3(0.3f, 0f, 0f);
 
     public const int Layer = 8;          // not in the mod's surface mask
     public const float Stiffness = 10000f;
@@ -55,11 +59,11 @@ sealed class Rig
 
         var pelvisPos = feet + new Vector3(0f, PelvisHeight, 0f);
         rig.Pelvis = Body("Pelvis", physGo.transform, pelvisPos, new Vector3(0.35f, 0.3f, 0.25f), 10f);
-        rig.Feet = Body("Feet", physGo.transform, feet + new Vector3(0f, 0.1f, 0f), new Vector3(0.3f, 0.2f, 0.3f), 3f);
-        rig.Knee = Body("Knee", physGo.transform, pelvisPos + new Vector3(0f, -0.4f, 0f), new Vector3(0.2f, 0.3f, 0.2f), 3f);
-        rig.Head = Body("Head", physGo.transform, pelvisPos + new Vector3(0f, 0.65f, 0f), new Vector3(0.22f, 0.22f, 0.22f), 3f);
-        rig.HandL = Body("HandL", physGo.transform, pelvisPos + new Vector3(-0.3f, 0f, 0f), new Vector3(0.1f, 0.1f, 0.1f), 1f);
-        rig.HandR = Body("HandR", physGo.transform, pelvisPos + new Vector3(0.3f, 0f, 0f), new Vector3(0.1f, 0.1f, 0.1f), 1f);
+        rig.Feet = Body("Feet", physGo.transform, pelvisPos + FeetRest, new Vector3(0.3f, 0.2f, 0.3f), 3f);
+        rig.Knee = Body("Knee", physGo.transform, pelvisPos + KneeRest, new Vector3(0.2f, 0.3f, 0.2f), 3f);
+        rig.Head = Body("Head", physGo.transform, pelvisPos + HeadRest, new Vector3(0.22f, 0.22f, 0.22f), 3f);
+        rig.HandL = Body("HandL", physGo.transform, pelvisPos + HandRestL, new Vector3(0.1f, 0.1f, 0.1f), 1f);
+        rig.HandR = Body("HandR", physGo.transform, pelvisPos + HandRestR, new Vector3(0.1f, 0.1f, 0.1f), 1f);
         rig.HandL.useGravity = rig.HandR.useGravity = false;
         rig.LeftHand = rig.HandL.gameObject.AddComponent<Hand>();
         rig.RightHand = rig.HandR.gameObject.AddComponent<Hand>();
@@ -67,14 +71,14 @@ sealed class Rig
         foreach (var rb in new[] { rig.Pelvis, rig.Feet, rig.Knee, rig.Head })
             rb.gameObject.AddComponent<Grip>();
 
-        rig.Limbs.Add(new Limb { Body = rig.Feet, Rest = new Vector3(0f, 0.1f - PelvisHeight, 0f) });
-        rig.Limbs.Add(new Limb { Body = rig.Knee, Rest = new Vector3(0f, -0.4f, 0f) });
-        rig.Limbs.Add(new Limb { Body = rig.Head, Rest = new Vector3(0f, 0.65f, 0f) });
+        rig.Limbs.Add(new Limb { Body = rig.Feet, Rest = FeetRest });
+        rig.Limbs.Add(new Limb { Body = rig.Knee, Rest = KneeRest });
+        rig.Limbs.Add(new Limb { Body = rig.Head, Rest = HeadRest });
         if (!withControllers)
         {
             // Nobody moves a remote player's hands here: they hang at the pelvis's sides.
-            rig.Limbs.Add(new Limb { Body = rig.HandL, Rest = new Vector3(-0.3f, 0f, 0f) });
-            rig.Limbs.Add(new Limb { Body = rig.HandR, Rest = new Vector3(0.3f, 0f, 0f) });
+            rig.Limbs.Add(new Limb { Body = rig.HandL, Rest = HandRestL });
+            rig.Limbs.Add(new Limb { Body = rig.HandR, Rest = HandRestR });
         }
 
         pr.selfRbs = new[] { rig.Pelvis, rig.Feet, rig.Knee, rig.Head, rig.HandL, rig.HandR };
@@ -109,7 +113,7 @@ sealed class Rig
         ControllerRig.vrRoot = playspace;
 
         var headset = Child("Headset", Playspace);
-        headset.transform.localPosition = new Vector3(0f, PelvisHeight + 0.65f, 0f);
+        headset.transform.localPosition = new Vector3(0f, PelvisHeight, 0f) + HeadRest;
         Headset = headset.transform;
         ControllerRig.headset = Headset;
         ControllerRig.m_head = Headset;
@@ -158,8 +162,8 @@ sealed class Rig
             Place(limb.Body, pelvis + Frame * limb.Rest);
         if (IsLocal)
         {
-            Place(HandL, pelvis + Frame * new Vector3(-0.3f, 0f, 0f));
-            Place(HandR, pelvis + Frame * new Vector3(0.3f, 0f, 0f));
+            Place(HandL, pelvis + Frame * HandRestL);
+            Place(HandR, pelvis + Frame * HandRestR);
             Playspace.position = feet;
         }
         UpdateGrounded();
