@@ -24,7 +24,6 @@ public class PhysicMaterial : Object
 {
     public float dynamicFriction { get; set; } = 0.6f;
     public float staticFriction { get; set; } = 0.6f;
-    public float bounciness { get; set; }
     public PhysicMaterialCombine frictionCombine { get; set; } = PhysicMaterialCombine.Average;
 
     public PhysicMaterial() { }
@@ -33,9 +32,6 @@ public class PhysicMaterial : Object
 
 public class Collider : Component
 {
-    PhysicMaterial _material;
-    bool _instanced;
-
     public Collider() { Physics.colliders.Add(this); }
 
     public bool enabled { get; set; } = true;
@@ -49,34 +45,7 @@ public class Collider : Component
 
     internal virtual Bounds WorldBox() => new(transform.position, Vector3.zero);
 
-    public PhysicMaterial sharedMaterial
-    {
-        get => _material;
-        set { _material = value; _instanced = false; }
-    }
-
-    /// <summary>This collider's own copy of the shared material, made on first use (as Unity).</summary>
-    public PhysicMaterial material
-    {
-        get
-        {
-            if (!_instanced)
-            {
-                var src = _material;
-                _material = new PhysicMaterial(src != null ? src.name + " (Instance)" : "Default (Instance)");
-                if (src != null)
-                {
-                    _material.dynamicFriction = src.dynamicFriction;
-                    _material.staticFriction = src.staticFriction;
-                    _material.bounciness = src.bounciness;
-                    _material.frictionCombine = src.frictionCombine;
-                }
-                _instanced = true;
-            }
-            return _material;
-        }
-        set { _material = value; _instanced = true; }
-    }
+    public PhysicMaterial sharedMaterial { get; set; }
 
     /// <summary>The nearest point of the box; the point itself when inside.</summary>
     public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);

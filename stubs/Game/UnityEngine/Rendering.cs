@@ -9,20 +9,10 @@ namespace UnityEngine.Rendering
     {
         Off = 0,
         On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3,
     }
 
     public enum CompareFunction
     {
-        Disabled = 0,
-        Never = 1,
-        Less = 2,
-        Equal = 3,
-        LessEqual = 4,
-        Greater = 5,
-        NotEqual = 6,
-        GreaterEqual = 7,
         Always = 8,
     }
 }
@@ -60,36 +50,11 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
-        Material _material;
-        bool _instanced;
-
-        public bool enabled { get; set; } = true;
-
-        public Material sharedMaterial
-        {
-            get => _material;
-            set { _material = value; _instanced = false; }
-        }
-
-        /// <summary>This renderer's own copy of the shared material, made on first use (as Unity).</summary>
-        public Material material
-        {
-            get
-            {
-                if (!_instanced)
-                {
-                    _material = _material != null ? new Material(_material) : new Material(Shader.Find("Standard"));
-                    _instanced = true;
-                }
-                return _material;
-            }
-            set { _material = value; _instanced = true; }
-        }
+        public Material sharedMaterial { get; set; }
     }
 
     public class MeshRenderer : Renderer
@@ -125,15 +90,6 @@ namespace UnityEngine
             name = shader != null ? shader.name : "";
         }
 
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            renderQueue = source.renderQueue;
-            _colors = new Dictionary<string, Color>(source._colors);
-            _ints = new Dictionary<string, int>(source._ints);
-        }
-
         /// <summary>The "_Color" property (or "_BaseColor" when only that was set); white when neither.</summary>
         public Color color
         {
@@ -146,9 +102,7 @@ namespace UnityEngine
             name == "_Color" || name == "_BaseColor" || _colors.ContainsKey(name) || _ints.ContainsKey(name);
 
         public void SetColor(string name, Color value) => _colors[name] = value;
-        public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : Color.white;
         public void SetInt(string name, int value) => _ints[name] = value;
-        public int GetInt(string name) => _ints.TryGetValue(name, out var v) ? v : 0;
     }
 
     public class Light : Behaviour
