@@ -41,11 +41,12 @@ public class StartTests
     {
         string folder = HostRun.NewFolder();
         HostRun.Run("menu Xeno Crawler/Crawl Locomotion/Crawl Speed 3.5\nmenu Xeno Crawler/Latch Mode GripOverWall\n"
-                    + "menu Xeno Crawler/Enabled\n", folder: folder);
+                    + "menu Xeno Crawler/Enabled\nmenu Xeno Crawler/Stamina & Light/Stamina Regen /s 20\n", folder: folder);
         string cfg = File.ReadAllText(Path.Combine(folder, "UserData", "MelonPreferences.cfg"));
         Assert.Contains("CrawlSpeed = 3.5", cfg);
         Assert.Contains("LatchMode = \"GripOverWall\"", cfg);
         Assert.Contains("Enabled = false", cfg);
+        Assert.Contains("StaminaRegen = 20", cfg);   // an element whose name holds '/'
 
         // A hand-edited value arrives as written, past the menu's maximum.
         File.WriteAllText(Path.Combine(folder, "UserData", "MelonPreferences.cfg"), cfg + "PounceMaxSpeed = 99\n");

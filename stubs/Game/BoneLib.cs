@@ -173,14 +173,17 @@ namespace BoneLib.BoneMenu
             Add(_elements, new FunctionElement(name, color, callback));
 
         /// <summary>Finds an element by a '/'-separated path of page names and the element name,
-        /// relative to this page (names compared ignoring case). Null when there is none.</summary>
+        /// relative to this page (names compared ignoring case); the element's name is the rest of the
+        /// path after the pages, so it may hold '/'. Null when there is none.</summary>
         public Element Find(string path)
         {
             string[] parts = path.Split('/');
             Page page = this;
-            for (int i = 0; i < parts.Length - 1 && page != null; i++)
-                page = page._pages.Find(p => Same(p.Name, parts[i]));
-            return page?._elements.Find(e => Same(e.Name, parts[^1]));
+            int i = 0;
+            for (Page next; i < parts.Length - 1 && (next = page._pages.Find(p => Same(p.Name, parts[i]))) != null; i++)
+                page = next;
+            string name = string.Join("/", parts, i, parts.Length - i);
+            return page._elements.Find(e => Same(e.Name, name));
         }
 
         private static bool Same(string a, string b) => string.Equals(a, b.Trim(), StringComparison.OrdinalIgnoreCase);
