@@ -90,13 +90,14 @@ public class StartTests
     }
 
     [Fact]
-    public void Death_OfTheLocalPlayerDetaches()
+    public void Death_OfTheLocalPlayerDetaches_AnotherRigsDoesNot()
     {
-        string output = HostRun.Run(WallLatch + LogState + "die\nstep 1\n" + LogState + "step 200\nwhere\n");
+        string output = HostRun.Run("peer 2 -5 0 0\n" + WallLatch + "die 2\nstep 1\n" + LogState + "die\nstep 1\n" + LogState
+                                    + "step 200\nwhere\n", fusion: true);
         string[] parts = output.Split("> die");
-        Assert.Contains("Attached=True", parts[0]);
-        Assert.Contains("Attached=False", parts[1]);
+        Assert.Contains("Attached=True", parts[1]);
+        Assert.Contains("Attached=False", parts[2]);
         // Gravity is back on: the body falls off the wall to the floor.
-        Assert.Matches(@"pelvis \([\d.]+, 0\.[78]\d, [-\d.]+\)", parts[1]);
+        Assert.Matches(@"pelvis \([\d.]+, 0\.[78]\d, [-\d.]+\)", parts[2]);
     }
 }

@@ -172,7 +172,11 @@ static class Program
                 Hooking.FireLevelLoaded(new LevelInfo("Level"));
                 break;
             case "die":
-                Hooking.FirePlayerDeath(Player.RigManager);
+                // With an ID (and --fusion) that peer's rig dies, through the same hook.
+                if (w.Length < 2) Hooking.FirePlayerDeath(Player.RigManager);
+                else if (!_fusion) Say("needs --fusion");
+                else if (Peers.TryGetValue(byte.Parse(w[1], Inv), out var peer)) Hooking.FirePlayerDeath(peer.Manager);
+                else Say("no peer " + w[1]);
                 break;
             case "where":
                 Where();
