@@ -24,9 +24,6 @@ namespace BoneLib
 
     public class LevelInfo
     {
-        public string title;
-
-        public LevelInfo(string title) => this.title = title;
     }
 
     /// <summary>Game events; the host raises them through the Fire methods.</summary>
@@ -48,13 +45,8 @@ namespace BoneLib.BoneMenu
     public abstract class Element
     {
         public string Name { get; }
-        public Color Color { get; }
 
-        protected Element(string name, Color color)
-        {
-            Name = name;
-            Color = color;
-        }
+        protected Element(string name) => Name = name;
 
         public abstract string Use(string value);
     }
@@ -64,7 +56,7 @@ namespace BoneLib.BoneMenu
         private readonly Action<bool> _callback;
         public bool Value { get; private set; }
 
-        public BoolElement(string name, Color color, bool start, Action<bool> callback) : base(name, color)
+        public BoolElement(string name, Color color, bool start, Action<bool> callback) : base(name)
         {
             Value = start;
             _callback = callback;
@@ -83,15 +75,13 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<float> _callback;
         public float Value { get; private set; }
-        public float Increment { get; }
         public float Min { get; }
         public float Max { get; }
 
         public FloatElement(string name, Color color, float start, float increment, float min, float max, Action<float> callback)
-            : base(name, color)
+            : base(name)
         {
             Value = start;
-            Increment = increment;
             Min = min;
             Max = max;
             _callback = callback;
@@ -112,7 +102,7 @@ namespace BoneLib.BoneMenu
         private readonly Action<Enum> _callback;
         public Enum Value { get; private set; }
 
-        public EnumElement(string name, Color color, Enum start, Action<Enum> callback) : base(name, color)
+        public EnumElement(string name, Color color, Enum start, Action<Enum> callback) : base(name)
         {
             Value = start;
             _callback = callback;
@@ -132,7 +122,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action _callback;
 
-        public FunctionElement(string name, Color color, Action callback) : base(name, color) => _callback = callback;
+        public FunctionElement(string name, Color color, Action callback) : base(name) => _callback = callback;
 
         public override string Use(string value)
         {
@@ -143,21 +133,16 @@ namespace BoneLib.BoneMenu
 
     public class Page
     {
-        public static Page Root { get; } = new("Root", Color.white);
+        public static Page Root { get; } = new("Root");
 
         private readonly List<Page> _pages = new();
         private readonly List<Element> _elements = new();
 
         public string Name { get; }
-        public Color Color { get; }
 
-        private Page(string name, Color color)
-        {
-            Name = name;
-            Color = color;
-        }
+        private Page(string name) => Name = name;
 
-        public Page CreatePage(string name, Color color) => Add(_pages, new Page(name, color));
+        public Page CreatePage(string name, Color color) => Add(_pages, new Page(name));
 
         public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback) =>
             Add(_elements, new BoolElement(name, color, startValue, callback));
@@ -202,7 +187,6 @@ namespace BoneLib.Notifications
     {
         Information,
         Warning,
-        Error,
         Success,
     }
 

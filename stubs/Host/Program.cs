@@ -169,7 +169,7 @@ static class Program
                 // A reload starts the level again: the rig is back at its spawn point.
                 Hooking.FireLevelUnloaded();
                 if (_rig != null) PlacePlayer(_spawn);
-                Hooking.FireLevelLoaded(new LevelInfo("Level"));
+                Hooking.FireLevelLoaded(new LevelInfo());
                 break;
             case "die":
                 // With an ID (and --fusion) that peer's rig dies, through the same hook.
@@ -240,7 +240,7 @@ static class Program
         Player.RightHand = _rig.RightHand;
         FollowHead();
         if (_fusion) FusionCommands.SetLocalRig(_rig.Manager);
-        Hooking.FireLevelLoaded(new LevelInfo("Level"));
+        Hooking.FireLevelLoaded(new LevelInfo());
     }
 
     // One fixed step and its frame, in the game's order.

@@ -31,7 +31,7 @@ public static class ModuleManager
     }
 }
 
-public enum ExpectedReceiverType { Both, ClientsOnly, ServerOnly }
+public enum ExpectedReceiverType { Both, ClientsOnly }
 
 public abstract class ModuleMessageHandler
 {

@@ -128,7 +128,6 @@ public static class FusionHost
         if (!NetworkInfo.HasServer) drop = "no server";
         else if (!ModuleMessageManager.TryGetHandler(messageName, out handler)) drop = "no handler registered";
         else if (handler.ExpectedReceiver == ExpectedReceiverType.ClientsOnly && NetworkInfo.IsHost) drop = "clients only";
-        else if (handler.ExpectedReceiver == ExpectedReceiverType.ServerOnly && !NetworkInfo.IsHost) drop = "server only";
         if (drop != null)
         {
             Console.WriteLine($"[Fusion] dropped {messageName}: {drop}");

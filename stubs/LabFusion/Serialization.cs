@@ -76,8 +76,6 @@ internal sealed class NetReader : INetSerializer
 
     public NetReader(byte[] bytes) => _bytes = bytes;
 
-    public bool AtEnd => _pos == _bytes.Length;
-
     public void SerializeValue(ref bool value) => value = Take(1)[0] != 0;
 
     public void SerializeValue(ref byte value) => value = Take(1)[0];

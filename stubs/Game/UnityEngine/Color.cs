@@ -12,14 +12,7 @@ public struct Color : IEquatable<Color>
 
     public static Color white => new(1f, 1f, 1f, 1f);
     public static Color black => new(0f, 0f, 0f, 1f);
-    public static Color clear => new(0f, 0f, 0f, 0f);
-    public static Color red => new(1f, 0f, 0f, 1f);
-    public static Color green => new(0f, 1f, 0f, 1f);
-    public static Color blue => new(0f, 0f, 1f, 1f);
-    public static Color yellow => new(1f, 0.92156863f, 0.015686275f, 1f);
     public static Color cyan => new(0f, 1f, 1f, 1f);
-    public static Color magenta => new(1f, 0f, 1f, 1f);
-    public static Color gray => new(0.5f, 0.5f, 0.5f, 1f);
 
     public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
 
@@ -28,21 +21,6 @@ public struct Color : IEquatable<Color>
         t = Mathf.Clamp01(t);
         return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     }
-
-    public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-    public static Color operator -(Color a, Color b) => new(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
-    public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-    public static Color operator *(Color a, float f) => new(a.r * f, a.g * f, a.b * f, a.a * f);
-    public static Color operator *(float f, Color a) => a * f;
-    public static Color operator /(Color a, float f) => new(a.r / f, a.g / f, a.b / f, a.a / f);
-
-    public static bool operator ==(Color x, Color y)
-    {
-        float dr = x.r - y.r, dg = x.g - y.g, db = x.b - y.b, da = x.a - y.a;
-        return dr * dr + dg * dg + db * db + da * da < 9.99999944E-11f;
-    }
-
-    public static bool operator !=(Color x, Color y) => !(x == y);
 
     public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
     public override bool Equals(object o) => o is Color c && Equals(c);
@@ -54,7 +32,7 @@ public struct Color : IEquatable<Color>
     }
 }
 
-public struct Bounds : IEquatable<Bounds>
+public struct Bounds
 {
     public Vector3 center { get; set; }
     public Vector3 extents { get; set; }
@@ -76,7 +54,6 @@ public struct Bounds : IEquatable<Bounds>
     }
 
     public void Expand(float amount) => extents += new Vector3(amount, amount, amount) * 0.5f;
-    public void Expand(Vector3 amount) => extents += amount * 0.5f;
 
     public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
 
@@ -103,11 +80,4 @@ public struct Bounds : IEquatable<Bounds>
         Vector3 lo = min, hi = max;
         return new Vector3(Mathf.Clamp(p.x, lo.x, hi.x), Mathf.Clamp(p.y, lo.y, hi.y), Mathf.Clamp(p.z, lo.z, hi.z));
     }
-
-    public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
-    public static bool operator !=(Bounds a, Bounds b) => !(a == b);
-    public bool Equals(Bounds o) => center.Equals(o.center) && extents.Equals(o.extents);
-    public override bool Equals(object o) => o is Bounds b && Equals(b);
-    public override int GetHashCode() => HashCode.Combine(center, extents);
-    public override string ToString() => "Center: " + center + ", Extents: " + extents;
 }

@@ -12,14 +12,7 @@ public class Component : Object
         set { if (gameObject != null) gameObject.name = value; else base.name = value; }
     }
 
-    /// <summary>Called by AddComponent once gameObject is set.</summary>
-    protected internal virtual void Awake() { }
-
-    /// <summary>Called when this component (or its GameObject) is destroyed.</summary>
-    protected internal virtual void OnDestroy() { }
-
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -34,7 +27,6 @@ public class Component : Object
     internal void DestroyComponent()
     {
         if (destroyed) return;
-        OnDestroy();
         Unregister();
         destroyed = true;
     }

@@ -16,9 +16,7 @@ public class GameObject : Object
     bool _active = true;
 
     public Transform transform { get; }
-    public GameObject gameObject => this;
     public int layer { get; set; }
-    public bool activeSelf => _active;
 
     public bool activeInHierarchy
     {
@@ -42,7 +40,7 @@ public class GameObject : Object
 
     public void SetActive(bool value) => _active = value;
 
-    /// <summary>Adds a component of any Component type (public or non-public parameterless constructor), then calls its Awake.</summary>
+    /// <summary>Adds a component of any Component type (public or non-public parameterless constructor).</summary>
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
     public Component AddComponent(Type type)
@@ -50,7 +48,6 @@ public class GameObject : Object
         var c = (Component)Activator.CreateInstance(type, true);
         c.gameObject = this;
         components.Add(c);
-        c.Awake();
         return c;
     }
 
@@ -59,14 +56,6 @@ public class GameObject : Object
         foreach (var c in components)
             if (c is T t) return t;
         return default;
-    }
-
-    public T[] GetComponents<T>()
-    {
-        var list = new List<T>();
-        foreach (var c in components)
-            if (c is T t) list.Add(t);
-        return list.ToArray();
     }
 
     /// <summary>This object's component first, then each parent's.</summary>

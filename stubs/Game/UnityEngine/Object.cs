@@ -6,7 +6,6 @@ namespace UnityEngine;
 
 public enum HideFlags
 {
-    None = 0,
     DontUnloadUnusedAsset = 32,
 }
 
@@ -55,10 +54,4 @@ public class Object : Il2CppObjectBase
     }
 
     public static bool operator !=(Object a, Object b) => !(a == b);
-
-    public static implicit operator bool(Object o) => Alive(o);
-
-    public override bool Equals(object other) => other is Object o ? this == o : other is null && !Alive(this);
-    public override int GetHashCode() => Pointer.GetHashCode();
-    public override string ToString() => name + " (" + GetType().Name + ")";
 }

@@ -9,7 +9,6 @@ public enum QueryTriggerInteraction
 {
     UseGlobal = 0,
     Ignore = 1,
-    Collide = 2,
 }
 
 public struct RaycastHit
@@ -19,16 +18,6 @@ public struct RaycastHit
     public float distance { get; set; }
     public Collider collider { get; internal set; }
     public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-
-    /// <summary>The hit Rigidbody's transform, or the collider's when it has none (as Unity).</summary>
-    public Transform transform
-    {
-        get
-        {
-            var rb = rigidbody;
-            return rb != null ? rb.transform : collider != null ? collider.transform : null;
-        }
-    }
 }
 
 public static class Physics
@@ -54,8 +43,6 @@ public static class Physics
         if (ignore) _ignored.Add(Key(a, b));
         else _ignored.Remove(Key(a, b));
     }
-
-    public static bool GetIgnoreCollision(Collider a, Collider b) => a is not null && b is not null && _ignored.Contains(Key(a, b));
 
     static bool Live(Collider c) => !c.destroyed && c.gameObject != null && c.enabled && c.gameObject.activeInHierarchy;
 
@@ -269,27 +256,12 @@ public static class Physics
         return st <= slow ? v - vt : v - vt * (slow / st);
     }
 
-    static int Priority(PhysicMaterialCombine c) => c switch
-    {
-        PhysicMaterialCombine.Average => 0,
-        PhysicMaterialCombine.Minimum => 1,
-        PhysicMaterialCombine.Multiply => 2,
-        _ => 3,
-    };
-
-    /// <summary>Dynamic friction of the pair (default 0.6, Average), combined by the higher-priority mode of the two.</summary>
+    /// <summary>Dynamic friction of the pair (default 0.6): the lower one where either combines by Minimum, else the average.</summary>
     static float Friction(PhysicMaterial a, PhysicMaterial b)
     {
         float fa = a != null ? a.dynamicFriction : 0.6f, fb = b != null ? b.dynamicFriction : 0.6f;
-        var ca = a != null ? a.frictionCombine : PhysicMaterialCombine.Average;
-        var cb = b != null ? b.frictionCombine : PhysicMaterialCombine.Average;
-        var mode = Priority(ca) >= Priority(cb) ? ca : cb;
-        return mode switch
-        {
-            PhysicMaterialCombine.Minimum => MathF.Min(fa, fb),
-            PhysicMaterialCombine.Multiply => fa * fb,
-            PhysicMaterialCombine.Maximum => MathF.Max(fa, fb),
-            _ => (fa + fb) * 0.5f,
-        };
+        bool min = (a != null && a.frictionCombine == PhysicMaterialCombine.Minimum)
+                   || (b != null && b.frictionCombine == PhysicMaterialCombine.Minimum);
+        return min ? MathF.Min(fa, fb) : (fa + fb) * 0.5f;
     }
 }

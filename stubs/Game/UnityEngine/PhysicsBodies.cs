@@ -6,25 +6,20 @@ namespace UnityEngine;
 
 public enum ForceMode
 {
-    Force = 0,
-    Impulse = 1,
     VelocityChange = 2,
     Acceleration = 5,
 }
 
 public enum PhysicMaterialCombine
 {
-    Average = 0,
-    Multiply = 1,
     Minimum = 2,
-    Maximum = 3,
 }
 
 public class PhysicMaterial : Object
 {
     public float dynamicFriction { get; set; } = 0.6f;
     public float staticFriction { get; set; } = 0.6f;
-    public PhysicMaterialCombine frictionCombine { get; set; } = PhysicMaterialCombine.Average;
+    public PhysicMaterialCombine frictionCombine { get; set; }   // unset (0) averages the pair
 
     public PhysicMaterial() { }
     public PhysicMaterial(string name) { this.name = name; }
@@ -55,14 +50,13 @@ public class Collider : Component
 
 public class BoxCollider : Collider
 {
-    public Vector3 center { get; set; }
     public Vector3 size { get; set; } = Vector3.one;
 
     internal override Bounds WorldBox()
     {
         var t = transform;
         var s = Vector3.Scale(size, t.lossyScale);
-        return new Bounds(t.TransformPoint(center), new Vector3(MathF.Abs(s.x), MathF.Abs(s.y), MathF.Abs(s.z)));
+        return new Bounds(t.position, new Vector3(MathF.Abs(s.x), MathF.Abs(s.y), MathF.Abs(s.z)));
     }
 }
 
@@ -80,36 +74,27 @@ public class Rigidbody : Component
     public float drag { get; set; }
     public float angularDrag { get; set; } = 0.05f;
 
-    /// <summary>Local offset of the centre of mass (zero unless set).</summary>
-    public Vector3 centerOfMass { get; set; }
-
-    public Vector3 worldCenterOfMass => transform.position + transform.rotation * centerOfMass;
+    public Vector3 worldCenterOfMass => transform.position;
 
     public Vector3 position { get => transform.position; set => transform.position = value; }
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
     /// <summary>Accumulated and applied in the next Physics.Simulate.</summary>
-    public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+    public void AddForce(Vector3 force, ForceMode mode)
     {
-        float m = MathF.Max(mass, 1e-7f);
         switch (mode)
         {
-            case ForceMode.Force: accel += force / m; break;
             case ForceMode.Acceleration: accel += force; break;
-            case ForceMode.Impulse: deltaV += force / m; break;
             case ForceMode.VelocityChange: deltaV += force; break;
         }
     }
 
-    /// <summary>As AddForce, with an inertia of 1 per unit of mass.</summary>
-    public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
+    /// <summary>As AddForce.</summary>
+    public void AddTorque(Vector3 torque, ForceMode mode)
     {
-        float m = MathF.Max(mass, 1e-7f);
         switch (mode)
         {
-            case ForceMode.Force: angAccel += torque / m; break;
             case ForceMode.Acceleration: angAccel += torque; break;
-            case ForceMode.Impulse: angDeltaV += torque / m; break;
             case ForceMode.VelocityChange: angDeltaV += torque; break;
         }
     }

@@ -1,6 +1,5 @@
 // Stand-in for Unity's engine API: Quaternion (Unity's conventions: Euler order Z, X, Y; LookRotation with z forward, y up).
 using System;
-using System.Globalization;
 
 namespace UnityEngine;
 
@@ -29,9 +28,6 @@ public struct Quaternion : IEquatable<Quaternion>
             (xy + wz) * p.x + (1f - (xx + zz)) * p.y + (yz - wx) * p.z,
             (xz - wy) * p.x + (yz + wx) * p.y + (1f - (xx + yy)) * p.z);
     }
-
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
@@ -148,57 +144,8 @@ public struct Quaternion : IEquatable<Quaternion>
         return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
     }
 
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-        return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
-    }
-
-    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-    {
-        float angle = Angle(from, to);
-        return angle == 0f ? to : SlerpUnclamped(from, to, MathF.Min(1f, maxDegreesDelta / angle));
-    }
-
     /// <summary>Degrees; applied z first, then x, then y.</summary>
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            var f = this * Vector3.forward;
-            var r = this * Vector3.right;
-            var u = this * Vector3.up;
-            float ex, ey, ez;
-            if (MathF.Abs(f.y) > 0.99999f)
-            {
-                ex = f.y < 0f ? 90f : -90f;
-                ey = MathF.Atan2(-r.z, r.x) * Mathf.Rad2Deg;
-                ez = 0f;
-            }
-            else
-            {
-                ex = MathF.Asin(Math.Clamp(-f.y, -1f, 1f)) * Mathf.Rad2Deg;
-                ey = MathF.Atan2(f.x, f.z) * Mathf.Rad2Deg;
-                ez = MathF.Atan2(r.y, u.y) * Mathf.Rad2Deg;
-            }
-            return new Vector3(Mathf.Repeat(ex, 360f), Mathf.Repeat(ey, 360f), Mathf.Repeat(ez, 360f));
-        }
-        set => this = Euler(value);
-    }
-
     public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
-    public override bool Equals(object o) => o is Quaternion q && Equals(q);
-    public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-    public override string ToString() => ToString("F5");
-    public string ToString(string format)
-    {
-        var c = CultureInfo.InvariantCulture;
-        return "(" + x.ToString(format, c) + ", " + y.ToString(format, c) + ", " + z.ToString(format, c) + ", " + w.ToString(format, c) + ")";
-    }
 }

@@ -8,7 +8,6 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
     }
 
     public enum CompareFunction
@@ -24,15 +23,8 @@ namespace UnityEngine
         public Vector3[] vertices { get; set; } = new Vector3[0];
         public int[] triangles { get; set; } = new int[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public Bounds bounds { get; set; }
 
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0) { bounds = default; return; }
-            var b = new Bounds(vertices[0], Vector3.zero);
-            foreach (var v in vertices) b.Encapsulate(v);
-            bounds = b;
-        }
+        public void RecalculateBounds() { }   // no bounds are held: nothing reads them
 
         internal static Mesh UnitCube()
         {
@@ -42,7 +34,6 @@ namespace UnityEngine
                 verts.Add(new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f));
             m.vertices = verts.ToArray();
             m.triangles = new[] { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3 };
-            m.RecalculateBounds();
             return m;
         }
     }
@@ -59,7 +50,7 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; } = true;
     }
 
@@ -81,12 +72,10 @@ namespace UnityEngine
         readonly Dictionary<string, Color> _colors = new();
         readonly Dictionary<string, int> _ints = new();
 
-        public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
 
         public Material(Shader shader)
         {
-            this.shader = shader;
             name = shader != null ? shader.name : "";
         }
 

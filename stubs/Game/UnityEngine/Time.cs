@@ -21,9 +21,6 @@ public static class Random
 
     public static float Range(float min, float max) => min + (max - min) * value;
 
-    /// <summary>min inclusive, max exclusive (as Unity); min when max is not above it.</summary>
-    public static int Range(int min, int max) => max > min ? _rng.Next(min, max) : min;
-
     public static Vector3 insideUnitSphere
     {
         get

@@ -21,19 +21,6 @@ public class Transform : Component
         set => SetParent(value, true);
     }
 
-    public Transform root
-    {
-        get
-        {
-            var t = this;
-            while (t.parentRaw != null) t = t.parentRaw;
-            return t;
-        }
-    }
-
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
-
     public Vector3 position
     {
         get => parentRaw == null ? _localPosition : parentRaw.TransformPoint(_localPosition);
@@ -61,12 +48,6 @@ public class Transform : Component
         set => rotation = Quaternion.FromToRotation(Vector3.up, value);
     }
 
-    public Vector3 right
-    {
-        get => rotation * Vector3.right;
-        set => rotation = Quaternion.FromToRotation(Vector3.right, value);
-    }
-
     public Vector3 TransformPoint(Vector3 p)
     {
         var local = _localPosition + _localRotation * Vector3.Scale(_localScale, p);
@@ -78,9 +59,6 @@ public class Transform : Component
         var inParent = parentRaw == null ? p : parentRaw.InverseTransformPoint(p);
         return DivScale(Quaternion.Inverse(_localRotation) * (inParent - _localPosition), _localScale);
     }
-
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
     /// <summary>True for this transform itself and any of its descendants.</summary>
     public bool IsChildOf(Transform p)

@@ -11,26 +11,9 @@ public struct Vector2 : IEquatable<Vector2>
     public Vector2(float x, float y) { this.x = x; this.y = y; }
 
     public static Vector2 zero => new(0f, 0f);
-    public static Vector2 one => new(1f, 1f);
-    public static Vector2 up => new(0f, 1f);
-    public static Vector2 down => new(0f, -1f);
-    public static Vector2 left => new(-1f, 0f);
-    public static Vector2 right => new(1f, 0f);
 
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
-
-    public Vector2 normalized
-    {
-        get
-        {
-            float m = magnitude;
-            return m > 1e-5f ? new Vector2(x / m, y / m) : zero;
-        }
-    }
-
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
 
     public static Vector2 ClampMagnitude(Vector2 v, float max)
     {
@@ -38,24 +21,13 @@ public struct Vector2 : IEquatable<Vector2>
         return sq > max * max ? v * (max / MathF.Sqrt(sq)) : v;
     }
 
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
 
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
-    public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-
     public bool Equals(Vector2 o) => x == o.x && y == o.y;
-    public override bool Equals(object o) => o is Vector2 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => ToString("F2");
-    public string ToString(string format) =>
-        "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ")";
 }
 
 public struct Vector3 : IEquatable<Vector3>
@@ -64,7 +36,6 @@ public struct Vector3 : IEquatable<Vector3>
     public float x, y, z;
 
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
     public float this[int i]
     {
@@ -86,11 +57,7 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 up => new(0f, 1f, 0f);
     public static Vector3 down => new(0f, -1f, 0f);
     public static Vector3 forward => new(0f, 0f, 1f);
-    public static Vector3 back => new(0f, 0f, -1f);
     public static Vector3 right => new(1f, 0f, 0f);
-    public static Vector3 left => new(-1f, 0f, 0f);
-    public static Vector3 positiveInfinity => new(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-    public static Vector3 negativeInfinity => new(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
 
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -104,8 +71,6 @@ public struct Vector3 : IEquatable<Vector3>
         return m > kEpsilon ? v / m : zero;
     }
 
-    public static float Magnitude(Vector3 v) => v.magnitude;
-    public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
     public static Vector3 Cross(Vector3 a, Vector3 b) =>
@@ -113,7 +78,6 @@ public struct Vector3 : IEquatable<Vector3>
 
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-    public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
     public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
 
@@ -126,27 +90,12 @@ public struct Vector3 : IEquatable<Vector3>
         return MathF.Acos(d) * Mathf.Rad2Deg;
     }
 
-    public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
-    {
-        float a = Angle(from, to);
-        return Dot(axis, Cross(from, to)) < 0f ? -a : a;
-    }
-
-    public static Vector3 Project(Vector3 v, Vector3 onNormal)
-    {
-        float sq = Dot(onNormal, onNormal);
-        return sq < Mathf.Epsilon ? zero : onNormal * (Dot(v, onNormal) / sq);
-    }
-
     public static Vector3 ProjectOnPlane(Vector3 v, Vector3 planeNormal)
     {
         float sq = Dot(planeNormal, planeNormal);
         return sq < Mathf.Epsilon ? v : v - planeNormal * (Dot(v, planeNormal) / sq);
     }
 
-    public static Vector3 Reflect(Vector3 dir, Vector3 normal) => dir - 2f * Dot(normal, dir) * normal;
-
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
 
     public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta)
@@ -209,7 +158,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
     public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
-    public override bool Equals(object o) => o is Vector3 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y, z);
     public override string ToString() => ToString("F2");
     public string ToString(string format) =>
