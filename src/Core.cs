@@ -3,6 +3,7 @@ using BoneLib;
 using BoneLib.Notifications;
 using HarmonyLib;
 using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Data;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Il2CppInterop.Runtime.InteropTypes;

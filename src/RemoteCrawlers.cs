@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using LabFusion.Entities;
 using LabFusion.Network;
 using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Interaction;
 using UnityEngine;
 
 namespace XenoCrawler
