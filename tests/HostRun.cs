@@ -36,6 +36,8 @@ public static class HostRun
         string output = p.StandardOutput.ReadToEnd();
         Assert.True(p.WaitForExit(120_000), "host did not finish");
         Assert.True(p.ExitCode == 0, "host failed: " + err.Result + output);
+        // The host carries on past an exception from the mod's callbacks; a run that had one fails.
+        Assert.False(output.Contains("[Host] exception in"), "the mod threw: " + err.Result + output);
         if (folder == null) Directory.Delete(dir, true);
         return output;
     }
