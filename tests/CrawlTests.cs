@@ -1,8 +1,7 @@
-using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static XenoCrawler.Tests.HostRun;
 
 namespace XenoCrawler.Tests;
 
@@ -16,23 +15,9 @@ public class CrawlTests
     const string Stand = "player 3 0 0\nlook 90 0\nstep 20\n";
     // Walks into the wall with the move stick and settles on it (look 90 0 then faces up the wall).
     const string Latch = Stand + "stick R 0 1\nstep 25\nstick R 0 0\nstep 30\n";
-    const string LogState = "menu Xeno Crawler/Debug/Log State\n";
     const string Tap = "press R a 1\nstep 3\npress R a 0\nstep 2\n";
 
     static string Run(string script) => HostRun.Run(script);
-
-    static int Count(string output, string text) => Regex.Matches(output, Regex.Escape(text)).Count;
-
-    // Every vector printed after the label, in order.
-    static List<float[]> Vecs(string output, string label)
-    {
-        var list = new List<float[]>();
-        foreach (Match m in Regex.Matches(output, Regex.Escape(label) + @" ?\((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)"))
-            list.Add(new[] { F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value) });
-        return list;
-    }
-
-    static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
     [Fact]
     public void Input_WalksDetached_CrawlsAttachedWithNeutralGameStick_SwapMovesWithLeft()
@@ -233,18 +218,6 @@ public class CrawlTests
         Assert.Equal(new[] { 100, 80, 80, 60, 40, 40 }, shown);
         // Detached, B is left to the game although it bites.
         Assert.Contains("Y False B True", o);
-    }
-
-    [Fact]
-    public void ForcedGrip_TheGameSeesAFullGripWhileTheGrabButtonHoldsAnNpc()
-    {
-        const string grab = "press R stick 1\nstep 2\npress R stick 0\n";
-        string o = Run(Room + Latch + "look 90 60\nstick R 0 1\nstep 120\nstick R 0 0\nstep 50\nlook 90 0\nstep 10\n" +
-                       "npc -0.7 0 0\nstep 20\n" + grab + "step 150\nwhere\n" + grab + "step 20\nwhere\n");
-        Assert.Contains("Descend grab: holding NPC (hand grab)", o);
-        // The player's grip is 0 all along.
-        var grips = Regex.Matches(o, @"grip L ([\d.]+) R ([\d.]+)").Select(m => m.Groups[2].Value);
-        Assert.Equal(new[] { "1.00", "0.00" }, grips);
     }
 
     [Fact]

@@ -1,8 +1,6 @@
 using System;
-using System.Globalization;
-using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
+using static XenoCrawler.Tests.HostRun;
 
 namespace XenoCrawler.Tests;
 
@@ -13,7 +11,6 @@ public class FusionTests
     // A wall facing -x at x = 1, 6 m high; facing it (+x) and pushing the move stick walks into it.
     const string Wall = "box 1.2 2 0 0.4 6 6\n";
     const string IntoWall = "look 90 0\nstick R 0 1\n";
-    const string Mark = "menu Xeno Crawler/Debug/Log State\n";
     const string AllowAll = "true true true true true true 0 0";
 
     // A 4.5 m wall at x = 1 meeting a ceiling; the player climbs the wall onto the ceiling, stops there
@@ -35,19 +32,14 @@ public class FusionTests
         """;
     const string GrabButton = "press R stick 1\nstep 1\npress R stick 0\n";
 
-    static int Count(string text, string what) => Regex.Matches(text, Regex.Escape(what)).Count;
-
     // The parts of the output between the Log State marks.
-    static string[] Parts(string output) => output.Split("> " + Mark.TrimEnd());
-
-    static float[] Ys(string output, string who) => Regex.Matches(output, Regex.Escape(who) + @" \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)")
-        .Select(m => float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)).ToArray();
+    static string[] Parts(string output) => output.Split("> " + LogState.TrimEnd());
 
     [Fact]
     public void Job19_ServerPolicy_HostSendsIt_ClientCrawlsOnlyWhenAllowed()
     {
         string host = HostRun.Run(Floor + "player 0 0 0\nserver host\nstep 5\nmenu Xeno Crawler/Server (Host)/Show Server Status\n"
-                                  + "step 250\n" + Mark + "menu Xeno Crawler/Server (Host)/Allow Pounce false\nstep 3\n", fusion: true);
+                                  + "step 250\n" + LogState + "menu Xeno Crawler/Server (Host)/Allow Pounce false\nstep 3\n", fusion: true);
         var h = Parts(host);
         Assert.Equal(1, Count(h[0], "send ServerPolicyMessage Reliable to Clients : true true true true true true 0 0"));
         Assert.Contains("[Notice] XenoCrawler: Hosting - crawl ON, pounce ON", h[0]);
@@ -55,9 +47,9 @@ public class FusionTests
         Assert.Equal(2, Count(h[0], "send ServerPolicyMessage Unreliable to Clients"));
         Assert.Contains("send ServerPolicyMessage Reliable to Clients : true false true true true true 0 0", h[1]);
 
-        string client = HostRun.Run(Floor + Wall + "player 0 0 0\nserver join\n" + IntoWall + "step 100\n" + Mark
-                                    + "step 150\n" + Mark + $"send 0 ServerPolicyMessage {AllowAll}\nstep 50\n" + Mark
-                                    + "send 0 ServerPolicyMessage false true true true true true 0 0\nstep 5\n" + Mark
+        string client = HostRun.Run(Floor + Wall + "player 0 0 0\nserver join\n" + IntoWall + "step 100\n" + LogState
+                                    + "step 150\n" + LogState + $"send 0 ServerPolicyMessage {AllowAll}\nstep 50\n" + LogState
+                                    + "send 0 ServerPolicyMessage false true true true true true 0 0\nstep 5\n" + LogState
                                     + "server leave\nstep 1\n", fusion: true);
         var c = Parts(client);
         // Pressed into the wall for 2 s with no policy: no latch, no notice yet.
@@ -89,10 +81,10 @@ public class FusionTests
     public void Job20_CrawlStateGoesOut_AndARemoteCrawlerIsHeldToItsWall()
     {
         // We climb the wall at z = 0; peer 2 appears in the air beside it (z = 2) and says it crawls there.
-        string output = HostRun.Run(Floor + Wall + "player 0 0 0\nserver host\n" + IntoWall + "step 60\nstick R 0 0\nstep 10\n" + Mark
-                                    + "peer 2 0.3 2 2\nsend 2 CrawlStateMessage true false -1,0,0 1,3,2 9.81 0 0\nstep 50\n" + Mark
+        string output = HostRun.Run(Floor + Wall + "player 0 0 0\nserver host\n" + IntoWall + "step 60\nstick R 0 0\nstep 10\n" + LogState
+                                    + "peer 2 0.3 2 2\nsend 2 CrawlStateMessage true false -1,0,0 1,3,2 9.81 0 0\nstep 50\n" + LogState
                                     + "where\nmenu Xeno Crawler/Drop From Surface\nsend 2 CrawlStateMessage false false -1,0,0 1,3,2 9.81 0 0\n"
-                                    + "step 25\nwhere\nstep 195\n" + Mark, fusion: true);
+                                    + "step 25\nwhere\nstep 195\n" + LogState, fusion: true);
         var p = Parts(output);
         Assert.Equal(1, Count(p[0], "send CrawlStateMessage Reliable to OtherClients : true"));
         // About 10 a second while attached.
@@ -121,8 +113,8 @@ public class FusionTests
     [Fact]
     public void Job21_DescendGrabOnAPeer_SendsCarryMessagesToThem()
     {
-        string output = HostRun.Run(OnCeilingAbovePeer + GrabButton + "step 100\n" + Mark + "step 50\n" + Mark + "where\n"
-                                    + GrabButton + "step 20\n" + Mark, fusion: true);
+        string output = HostRun.Run(OnCeilingAbovePeer + GrabButton + "step 100\n" + LogState + "step 50\n" + LogState + "where\n"
+                                    + GrabButton + "step 20\n" + LogState, fusion: true);
         var p = Parts(output);
         Assert.Contains("Descend grab: lowering toward player 2", p[0]);
         Assert.Matches(@"Descend grab: holding player 2 \((hand grab|soft hold)\)", p[0]);
@@ -173,9 +165,9 @@ public class FusionTests
     public void BeingGrabbed_EndsOrIsRefused_BySilenceOptOutAndDistance()
     {
         const string canGrabMe = "menu Xeno Crawler/Xenomorph/Players Can Grab Me ";
-        string output = HostRun.Run(Grabbed + "send 2 PlayerGrabMessage true 0,2,0 120\nstep 19\n" + Mark + "step 2\n" + Mark
-                                    + Pull(2) + canGrabMe + "false\n" + Mark + Pull(2) + canGrabMe + "true\nstep 50\n" + Mark
-                                    + Pull(2, "0,7,0") + Mark + Pull(2, "0,4,0") + Mark, fusion: true);
+        string output = HostRun.Run(Grabbed + "send 2 PlayerGrabMessage true 0,2,0 120\nstep 19\n" + LogState + "step 2\n" + LogState
+                                    + Pull(2) + canGrabMe + "false\n" + LogState + Pull(2) + canGrabMe + "true\nstep 50\n" + LogState
+                                    + Pull(2, "0,7,0") + LogState + Pull(2, "0,4,0") + LogState, fusion: true);
         var p = Parts(output);
         // Silence: still held 0.38 s after the last message, let go past 0.4 s.
         Assert.DoesNotContain("broke free", p[0]);
@@ -215,8 +207,8 @@ public class FusionTests
     {
         const string mode = "menu Xeno Crawler/Headbite/Bite Players ";
         // The cooldown is 2 s and each bite costs 30 stamina: 3 s between bites.
-        string output = HostRun.Run(Floor + "player 0 0 0\nserver host\npeer 2 0.5 0 0\nlook 90 0\nstep 5\n" + Bite + "step 150\n" + Mark
-                                    + mode + "Kill\n" + Bite + "step 150\n" + Mark + mode + "Damage\n"
+        string output = HostRun.Run(Floor + "player 0 0 0\nserver host\npeer 2 0.5 0 0\nlook 90 0\nstep 5\n" + Bite + "step 150\n" + LogState
+                                    + mode + "Kill\n" + Bite + "step 150\n" + LogState + mode + "Damage\n"
                                     + "menu Xeno Crawler/Headbite/Player Damage 7.5\n" + Bite, fusion: true);
         var p = Parts(output);
         Assert.Contains("Headbite: player 2", p[0]);

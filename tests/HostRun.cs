@@ -1,15 +1,22 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace XenoCrawler.Tests;
 
-/// <summary>Starts the host (stubs/Host) on a script, in a working folder of its own, and returns what it printed.</summary>
+/// <summary>Starts the host (stubs/Host) on a script, in a working folder of its own, and returns what it printed;
+/// and what the tests share to write scripts and read the output.</summary>
 public static class HostRun
 {
+    public const string LogState = "menu Xeno Crawler/Debug/Log State\n";
+
     public static string NewFolder()
     {
         string dir = Path.Combine(Path.GetTempPath(), "xenocrawler-" + Guid.NewGuid().ToString("N"));
@@ -41,4 +48,20 @@ public static class HostRun
         if (folder == null) Directory.Delete(dir, true);
         return output;
     }
+
+    public static int Count(string output, string text) => Regex.Matches(output, Regex.Escape(text)).Count;
+
+    // Every vector printed after the label, in order: "LABEL (x, y, z)", or "LABEL(x, y, z)" after a label such as "Up=".
+    public static List<float[]> Vecs(string output, string label)
+    {
+        var list = new List<float[]>();
+        foreach (Match m in Regex.Matches(output, Regex.Escape(label) + @" ?\((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)"))
+            list.Add(new[] { F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value) });
+        return list;
+    }
+
+    // The y of every vector printed after the label, in order.
+    public static float[] Ys(string output, string label) => Vecs(output, label).Select(v => v[1]).ToArray();
+
+    public static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 }

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static XenoCrawler.Tests.HostRun;
 
 namespace XenoCrawler.Tests;
 
@@ -47,13 +47,6 @@ public class PreyTests
     static string Bite(string side) => $"press {side} trigger 1\nstep 2\npress {side} trigger 0\nstep 2\n";
     static string Repeat(string s, int n) => string.Concat(Enumerable.Repeat(s, n));
 
-    // Every "LABEL (x, y, z)" in the output, in order.
-    static List<float[]> All(string output, string label) =>
-        Regex.Matches(output, Regex.Escape(label) + @" \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)")
-            .Select(m => new[] { F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value) }).ToList();
-
-    static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
-
     // Each shown stamina value, and whether it was exhausted.
     static List<(int Value, bool Exhausted)> Shown(string output) =>
         Regex.Matches(output, @"\[Notice\] XenoCrawler: Stamina (\d+)/100( \(exhausted\))?")
@@ -66,17 +59,20 @@ public class PreyTests
                                + GrabButton + "step 100\nwhere\n");
         Assert.Contains("[XenoCrawler] Descend grab: lowering toward NPC", o);
         Assert.Contains("[XenoCrawler] Descend grab: holding NPC (hand grab)", o);
-        var pelvis = All(o, "[Host] pelvis");
+        var pelvis = Vecs(o, "[Host] pelvis");
         Assert.True(pelvis[1][1] < pelvis[0][1] - 0.5f, "the crawler descended");
         // The NPC right below is taken, lifted off the floor and risen with; the other stays.
         Assert.Contains("hand R holds Head", o);
-        Assert.True(All(o, "npc 1 alive pelvis")[0][1] > 1.2f, "the NPC below was lifted");
-        Assert.True(All(o, "npc 0 alive pelvis")[0][1] < 1.0f, "the NPC aside was left");
+        Assert.True(Vecs(o, "npc 1 alive pelvis")[0][1] > 1.2f, "the NPC below was lifted");
+        Assert.True(Vecs(o, "npc 0 alive pelvis")[0][1] < 1.0f, "the NPC aside was left");
         // A second press lets go and the crawler rises back to its rest height.
         Assert.Contains("[XenoCrawler] Descend grab released.", o);
         Assert.True(System.Math.Abs(pelvis[2][1] - pelvis[0][1]) < 0.1f, "back at rest height");
-        Assert.True(All(o, "npc 1 alive pelvis")[1][1] < 1.0f, "the NPC fell back");
+        Assert.True(Vecs(o, "npc 1 alive pelvis")[1][1] < 1.0f, "the NPC fell back");
         Assert.Contains("hand R holds nothing", o[o.LastIndexOf("> where")..]);
+        // The game sees a full grip while the grab holds the NPC, though the player's grip is 0 all along.
+        var grips = Regex.Matches(o, @"grip L ([\d.]+) R ([\d.]+)").Select(m => m.Groups[2].Value);
+        Assert.Equal(new[] { "0.00", "1.00", "0.00" }, grips);
     }
 
     [Fact]
@@ -87,9 +83,9 @@ public class PreyTests
         Assert.Contains("Descend grab: lowering toward NPC", o);
         Assert.Contains("Descend grab: holding NPC (hand grab)", o);
         Assert.Matches(@"hand R holds (Head|Chest)", o);
-        Assert.True(All(o, "npc 0 alive pelvis")[1][1] > 1.1f, "the NPC was lifted");
+        Assert.True(Vecs(o, "npc 0 alive pelvis")[1][1] > 1.1f, "the NPC was lifted");
         Assert.Contains("Descend grab released.", o);
-        var pelvis = All(o, "[Host] pelvis");
+        var pelvis = Vecs(o, "[Host] pelvis");
         Assert.True(pelvis[1][1] < pelvis[0][1] - 0.5f, "the crawler descended");
         Assert.True(System.Math.Abs(pelvis[3][1] - pelvis[0][1]) < 0.1f, "back at rest height");
     }
@@ -179,7 +175,7 @@ public class PreyTests
         string o = HostRun.Run(Ceiling + "stick R 0 1\nstep 100\nwhere\nstep 250\nwhere\nstick R 0 0\n"
                                + Repeat("step 10\n" + Show, 16));
         Assert.Contains("[Notice] XenoCrawler: Exhausted! Rest to recover.", o);
-        var vel = All(o, "vel");
+        var vel = Vecs(o, "vel");
         Assert.True(vel[1][2] < -4f, "scuttling");
         Assert.True(vel[2][2] > -2f && vel[2][2] < -1.5f, "slowed while exhausted: " + vel[2][2]);
         int recovered = o.IndexOf("[Notice] XenoCrawler: Stamina recovered.");
@@ -196,7 +192,7 @@ public class PreyTests
         string o = HostRun.Run(Ceiling + "menu Xeno Crawler/Server (Host)/Stamina Rule ForceOff\nserver host\nstep 5\n"
                                + "stick R 0 1\nstep 400\nwhere\n" + Show, fusion: true);
         Assert.DoesNotContain("Exhausted", o);
-        Assert.True(All(o, "vel")[^1][2] < -4f, "still scuttling");
+        Assert.True(Vecs(o, "vel")[^1][2] < -4f, "still scuttling");
         Assert.Contains("[Notice] XenoCrawler: Stamina off", o);
     }
 
@@ -208,7 +204,7 @@ public class PreyTests
                                + "menu Xeno Crawler/Stamina & Light/Bar Position Hud\npress R a 1\nstep 2\npress R a 0\n"
                                + Repeat("step 10\n" + Show, 20) + "find Fill\nstep 60\nfind Fill\n");
         var shown = Shown(o);
-        var scale = All(o, "scale");
+        var scale = Vecs(o, "scale");
         Assert.Contains("find RigManager/OpenControllerRig/Playspace/Headset/XenoCrawler_StaminaBar/Fill", o);
         Assert.Equal(0.16f * shown[0].Value / 100f, scale[0][0], 2);
         Assert.Contains("find RigManager/OpenControllerRig/Playspace/Controller L/XenoCrawler_StaminaBar/Fill", o);
@@ -227,7 +223,7 @@ public class PreyTests
                                + "menu Xeno Crawler/Stamina & Light/Light Sensitivity false\n" + crawl + "ambient 0\n" + crawl);
         Assert.Contains("Light 0.000 (darkness 100 %)", o);
         Assert.Contains("Light 1.000 (darkness 0 %)", o);
-        var vel = All(o, "vel");
+        var vel = Vecs(o, "vel");
         float dark = -vel[1][2], bright = -vel[2][2], offBright = -vel[3][2], offDark = -vel[4][2];
         Assert.Equal(1.15f / 0.75f, dark / bright, 1);
         Assert.Equal(offBright, offDark, 2);

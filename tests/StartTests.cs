@@ -1,5 +1,6 @@
 using System.IO;
 using Xunit;
+using static XenoCrawler.Tests.HostRun;
 
 namespace XenoCrawler.Tests;
 
@@ -19,7 +20,6 @@ public class StartTests
         step 10
 
         """;
-    const string LogState = "menu Xeno Crawler/Debug/Log State\n";
 
     [Fact]
     public void Load_SinglePlayerWithoutLabFusion_ModuleWithIt()
