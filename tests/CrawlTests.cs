@@ -8,13 +8,8 @@ namespace XenoCrawler.Tests;
 /// <summary>Jobs 5-13: crawl input, latch, crawl, playspace, drop, pounce, surface leap, idle sway, debug rays.</summary>
 public class CrawlTests
 {
-    // A floor, a wall facing -x at x = 5 and a ceiling (underside y = 5) joined to it.
-    const string Room = "box 0 -0.5 0 20 1 20\nbox 5.5 2.5 0 1 7 20\nbox 0 5.5 0 20 1 20\n";
     // The opposite wall, facing +x at x = 1.
     const string FarWall = "box 0.5 2.5 0 1 7 20\n";
-    const string Stand = "player 3 0 0\nlook 90 0\nstep 20\n";
-    // Walks into the wall with the move stick and settles on it (look 90 0 then faces up the wall).
-    const string Latch = Stand + "stick R 0 1\nstep 25\nstick R 0 0\nstep 30\n";
     const string Tap = "press R a 1\nstep 3\npress R a 0\nstep 2\n";
 
     static string Run(string script) => HostRun.Run(script);

@@ -16,6 +16,11 @@ namespace XenoCrawler.Tests;
 public static class HostRun
 {
     public const string LogState = "menu Xeno Crawler/Debug/Log State\n";
+    // A floor, a wall facing -x at x = 5 and a ceiling (underside y = 5) joined to it.
+    public const string Room = "box 0 -0.5 0 20 1 20\nbox 5.5 2.5 0 1 7 20\nbox 0 5.5 0 20 1 20\n";
+    public const string Stand = "player 3 0 0\nlook 90 0\nstep 20\n";
+    // Walks into the wall with the move stick and settles on it (look 90 0 then faces up the wall).
+    public const string Latch = Stand + "stick R 0 1\nstep 25\nstick R 0 0\nstep 30\n";
 
     public static string NewFolder()
     {

@@ -7,20 +7,6 @@ namespace XenoCrawler.Tests;
 /// <summary>Jobs 1-4: load, settings, menu read-outs, level reload and death.</summary>
 public class StartTests
 {
-    // A floor and a wall facing -x at x = 5; the player walks into it with the move stick and latches.
-    const string WallLatch = """
-        box 0 -0.5 0 20 1 20
-        box 5.5 2.5 0 1 7 20
-        player 3 0 0
-        look 90 0
-        step 10
-        stick R 0 1
-        step 60
-        stick R 0 0
-        step 10
-
-        """;
-
     [Fact]
     public void Load_SinglePlayerWithoutLabFusion_ModuleWithIt()
     {
@@ -51,7 +37,7 @@ public class StartTests
         // A hand-edited value arrives as written, past the menu's maximum.
         File.WriteAllText(Path.Combine(folder, "UserData", "MelonPreferences.cfg"), cfg + "PounceMaxSpeed = 99\n");
         string next = HostRun.Run("menu Xeno Crawler/Crawl Locomotion/Crawl Speed\nmenu Xeno Crawler/Latch Mode\n"
-                                  + "menu Xeno Crawler/Xenomorph/Pounce Max Speed\n" + WallLatch + LogState, folder: folder);
+                                  + "menu Xeno Crawler/Xenomorph/Pounce Max Speed\n" + Room + Latch + LogState, folder: folder);
         Assert.Contains("Crawl Speed is 3.5", next);
         Assert.Contains("Latch Mode is GripOverWall", next);
         Assert.Contains("Pounce Max Speed is 99", next);
@@ -76,7 +62,7 @@ public class StartTests
     public void LevelReload_ResetsEveryPerLevelState()
     {
         // Latched after a scuttle: stamina spent, the bar shown.
-        string output = HostRun.Run(WallLatch + "find XenoCrawler_StaminaBar\n" + LogState + "level\nfind XenoCrawler_StaminaBar\nstep 1\n" + LogState
+        string output = HostRun.Run(Room + Latch + "stick R 0 1\nstep 40\nstick R 0 0\nstep 10\nfind XenoCrawler_StaminaBar\n" + LogState + "level\nfind XenoCrawler_StaminaBar\nstep 1\n" + LogState
             + "menu Xeno Crawler/Stamina & Light/Show Stamina & Light\nstep 100\nwhere\n");
         string[] parts = output.Split("> level");
         Assert.Contains("Attached=True", parts[0]);
@@ -92,7 +78,7 @@ public class StartTests
     [Fact]
     public void Death_OfTheLocalPlayerDetaches_AnotherRigsDoesNot()
     {
-        string output = HostRun.Run("peer 2 -5 0 0\n" + WallLatch + "die 2\nstep 1\n" + LogState + "die\nstep 1\n" + LogState
+        string output = HostRun.Run("peer 2 -5 0 0\n" + Room + Latch + "die 2\nstep 1\n" + LogState + "die\nstep 1\n" + LogState
                                     + "step 200\nwhere\n", fusion: true);
         string[] parts = output.Split("> die");
         Assert.Contains("Attached=True", parts[1]);
