@@ -205,7 +205,6 @@ public static class Physics
         {
             var v = rb.velocity + rb.accel * dt + rb.deltaV;
             if (rb.useGravity) v += gravity * dt;
-            v *= Mathf.Clamp01(1f - rb.drag * dt);
             var w = rb.angularVelocity + rb.angAccel * dt + rb.angDeltaV;
             w *= Mathf.Clamp01(1f - rb.angularDrag * dt);
 

@@ -71,7 +71,6 @@ public class Rigidbody : Component
     public Vector3 angularVelocity { get; set; }
     public bool useGravity { get; set; } = true;
     public bool isKinematic { get; set; }
-    public float drag { get; set; }
     public float angularDrag { get; set; } = 0.05f;
 
     public Vector3 worldCenterOfMass => transform.position;
