@@ -12,8 +12,6 @@ public class CrawlTests
     const string FarWall = "box 0.5 2.5 0 1 7 20\n";
     const string Tap = "press R a 1\nstep 3\npress R a 0\nstep 2\n";
 
-    static string Run(string script) => HostRun.Run(script);
-
     [Fact]
     public void Input_WalksDetached_CrawlsAttachedWithNeutralGameStick_SwapMovesWithLeft()
     {
