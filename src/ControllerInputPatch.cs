@@ -71,6 +71,7 @@ public static class ControllerInputPatch
         {
             __instance._thumbstickAxis = Vector2.zero;
             __instance._aButton = false;
+            __instance._aButtonDown = false;
             __instance._aButtonUp = false;
             // Stick clicks and B/Y are cleared only when a crawl action claims them, and are
             // otherwise left to the game.

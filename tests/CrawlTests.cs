@@ -15,13 +15,13 @@ public class CrawlTests
     [Fact]
     public void Input_WalksDetached_CrawlsAttachedWithNeutralGameStick_SwapMovesWithLeft()
     {
-        string o = Run(Room + Stand + "stick R 0 1\nstep 5\nwhere\nstep 60\npress R a 1\nstep 3\nwhere\npress R a 0\nstep 2\n" + LogState);
+        string o = Run(Room + Stand + "stick R 0 1\nstep 5\nwhere\nstep 60\npress R a 1\nstep 1\nwhere\nstep 2\npress R a 0\nstep 2\n" + LogState);
         // Detached: the game sees the stick and walks the rig toward the wall.
         Assert.Contains("game sees move stick (0.00, 1.00) A False", o);
         Assert.Equal(2.50f, Vecs(o, "vel")[0][0], 2);
         Assert.Contains("Attached to surface (normal (-1.00, 0.00, 0.00))", o);
-        // Attached, stick and A held: the game sees neither; the crawl climbs the wall instead.
-        Assert.Contains("game sees move stick (0.00, 0.00) A False", o);
+        // Attached, stick and A just pressed: the game sees neither, nor A's press edge; the crawl climbs the wall instead.
+        Assert.Contains("game sees move stick (0.00, 0.00) A False (down False)", o);
         Assert.True(Vecs(o, "pelvis")[1][1] > 2f);
         // The A tap dropped.
         Assert.Contains("Attached=False", o);

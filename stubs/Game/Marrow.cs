@@ -74,7 +74,7 @@ namespace Il2CppSLZ.Marrow
 
         // What the game sees, written by OnUpdate (and possibly changed by the mod's postfix).
         public Vector2 _thumbstickAxis;
-        public bool _aButton, _aButtonUp;
+        public bool _aButton, _aButtonDown, _aButtonUp;
         public bool _bButton, _bButtonDown, _bButtonUp;
         public bool _thumbstick, _thumbstickDown, _thumbstickUp;
         public bool _primaryInteractionButton;
@@ -88,6 +88,7 @@ namespace Il2CppSLZ.Marrow
         {
             _thumbstickAxis = DeviceStick;
             _aButton = DeviceA;
+            _aButtonDown = DeviceA && !_lastA;
             _aButtonUp = !DeviceA && _lastA;
             _bButton = DeviceB;
             _bButtonDown = DeviceB && !_lastB;

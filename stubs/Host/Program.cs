@@ -411,7 +411,7 @@ static class Program
             Say($"hand R holds {Name(_rig.RightHand.AttachedObject)}");
             var rc = _rig.RightController;
             var lc = _rig.LeftController;
-            Say($"game sees move stick ({rc._thumbstickAxis.x.ToString("F2", Inv)}, {rc._thumbstickAxis.y.ToString("F2", Inv)}) A {rc._aButton || lc._aButton}" +
+            Say($"game sees move stick ({rc._thumbstickAxis.x.ToString("F2", Inv)}, {rc._thumbstickAxis.y.ToString("F2", Inv)}) A {rc._aButton || lc._aButton} (down {rc._aButtonDown || lc._aButtonDown})" +
                 $" clicks L {lc._thumbstick} R {rc._thumbstick} Y {lc._bButton} B {rc._bButton}" +
                 $" grip L {lc._solvedGrip.ToString("F2", Inv)} R {rc._solvedGrip.ToString("F2", Inv)}");
         }
