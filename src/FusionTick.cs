@@ -63,7 +63,7 @@ namespace XenoCrawler
                 UpdateHostPolicy();
 
             var attached = SurfaceCrawler.IsAttached;
-            var clinging = false;
+            var clinging = StealthCling.IsActive;
             _sendTimer -= Time.deltaTime;
 
             var hanging = SurfaceCrawler.OffSurface;
