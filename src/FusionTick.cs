@@ -38,9 +38,9 @@ namespace XenoCrawler
                 ModPresence.Clear();
                 // Zero makes the first frame on a new server send a presence packet at once.
                 _presenceTimer = 0f;
-                // Runs once after leaving. Reset clears the flags, so this branch does not repeat
-                // every frame.
-                if (_lastAttached || _lastClinging)
+                // Runs once after leaving. Reset clears the flags and the remote entries, so this
+                // branch does not repeat every frame.
+                if (_lastAttached || _lastClinging || RemoteCrawlers.Count > 0)
                     Reset();
                 return;
             }

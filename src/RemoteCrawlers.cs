@@ -299,6 +299,8 @@ namespace XenoCrawler
         }
 
         // All remote spiders removed (level change/disconnect)
+        public static int Count => _entries.Count;
+
         public static void Clear()
         {
             foreach (var e in _entries.Values)
