@@ -21,25 +21,25 @@ public static class ControllerInputPatch
         var isLeft = Player.LeftController != null && __instance.Pointer == Player.LeftController.Pointer;
         bool swap = CrawlSettings.SwapSticks.Value;
         // Right hand unless swapped: by default the right hand moves and the left turns.
-        bool rightRaw = isLeft == swap; // true when this OpenController drives the move stick
+        bool drivesMove = isLeft == swap; // true when this OpenController drives the move stick
         var grabMode = CrawlSettings.GrabButton.Value;
-        bool grabUsesMoveClick = grabMode == GrabButtonMode.MoveStickClick && rightRaw ||
-                                 grabMode == GrabButtonMode.TurnStickClick && !rightRaw;
+        bool grabUsesThisClick = grabMode == GrabButtonMode.MoveStickClick && drivesMove ||
+                                 grabMode == GrabButtonMode.TurnStickClick && !drivesMove;
 
-        if (rightRaw)
+        if (drivesMove)
             CrawlInput.MoveStick = __instance._thumbstickAxis;
         else
             CrawlInput.TurnStick = __instance._thumbstickAxis;
 
         CrawlInput.FeedA(isLeft, __instance._aButton);
-        bool grabDown = grabUsesMoveClick ? __instance._thumbstick :
+        bool grabDown = grabUsesThisClick ? __instance._thumbstick :
             grabMode == GrabButtonMode.BOrY && __instance._bButton;
         CrawlInput.FeedGrabButton(isLeft, grabDown);
-        bool leapUsesTurnClick = grabMode == GrabButtonMode.TurnStickClick;
+        bool leapUsesMoveClick = grabMode == GrabButtonMode.TurnStickClick;
         // Leap takes whichever stick click grab is not using. That is the move stick's click when
         // grab uses the turn stick click, and the turn stick's click otherwise.
-        bool leapDown = CrawlSettings.SurfaceLeap.Value && rightRaw == leapUsesTurnClick;
-        if (leapDown) CrawlInput.FeedLeapButton(__instance._thumbstick);
+        bool leapUsesThisClick = CrawlSettings.SurfaceLeap.Value && drivesMove == leapUsesMoveClick;
+        if (leapUsesThisClick) CrawlInput.FeedLeapButton(__instance._thumbstick);
 
         var biteMode = CrawlSettings.BiteButton.Value;
         // B/Y bite is dropped when grab already owns B/Y, so one button never triggers both.
@@ -75,7 +75,7 @@ public static class ControllerInputPatch
             __instance._aButtonUp = false;
             // Stick clicks and B/Y are cleared only when a crawl action claims them, and are
             // otherwise left to the game.
-            if (grabUsesMoveClick || leapDown)
+            if (grabUsesThisClick || leapUsesThisClick)
             {
                 __instance._thumbstick = false;
                 __instance._thumbstickDown = false;
@@ -90,8 +90,8 @@ public static class ControllerInputPatch
         }
 
         // Force full grip after the native update when requested.
-        bool forceG = isLeft ? CrawlInput.ForceGripLeft : CrawlInput.ForceGripRight;
-        if (forceG) __instance._solvedGrip = 1f;
+        bool forceGrip = isLeft ? CrawlInput.ForceGripLeft : CrawlInput.ForceGripRight;
+        if (forceGrip) __instance._solvedGrip = 1f;
     }
 }
 
