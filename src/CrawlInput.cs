@@ -23,8 +23,8 @@ public static class CrawlInput
     // --- Tunables ---
     public const float HoldThreshold = 0.30f;   // seconds A must be held before pounce charges
     /// <summary>
-    /// The 0.7 in ChargeFraction is FullChargeTime minus HoldThreshold. Holding 0.65 s gives (0.65
-    /// - 0.30) / 0.7 = 0.5, holding 1.0 s gives 1.0, and anything under 0.30 s clamps to 0.
+    /// Charging runs from HoldThreshold to FullChargeTime. Holding 0.65 s gives (0.65 - 0.30) / 0.7
+    /// = 0.5, holding 1.0 s gives 1.0, and anything under 0.30 s clamps to 0.
     /// </summary>
     public const float FullChargeTime = 1.00f;  // seconds of hold for a full 1x pounce
 
@@ -39,7 +39,7 @@ public static class CrawlInput
     /// <summary>0 = not charging, 1 = fully charged.</summary>
     public static float ChargeFraction => _aDownTime < 0f || !CrawlSettings.PounceEnabled.Value || !ServerPolicy.PounceAllowed
         ? 0f
-        : Mathf.Clamp01((Time.time - _aDownTime - HoldThreshold) / 0.7f);
+        : Mathf.Clamp01((Time.time - _aDownTime - HoldThreshold) / (FullChargeTime - HoldThreshold));
 
     /// <summary>Consume the one-shot A-tap latch (toggle / reset actions).</summary>
     public static bool ConsumeTap()

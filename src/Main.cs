@@ -47,7 +47,7 @@ namespace XenoCrawler
             // This runs after the other mods have initialised, so a LabFusion assembly loaded by
             // then is found by its name. Until this runs, FusionPresent is false and every wrapper
             // below acts as single-player.
-            FusionPresent = System.AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "LabFusion");
+            FusionPresent = AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "LabFusion");
             if (FusionPresent)
             {
                 TryRegisterFusion();
@@ -449,9 +449,9 @@ namespace XenoCrawler
                 v => Set(CrawlSettings.BrightSpeed, v));
             vitalsPage.CreateFunction("Show Stamina & Light", vitals, () =>
             {
-                // Stamina is shown against a maximum of 100. Darkness is formatted as a whole
+                // Stamina is shown against its maximum of 100. Darkness is formatted as a whole
                 // percentage, so 0.42 shows as 42 % (the exact form depends on culture).
-                string msg = $"Stamina {(Stamina.Enabled ? $"{Stamina.Value:F0}/{100f:F0}{(Stamina.Exhausted ? " (exhausted)" : "")}" : "off")} | "
+                string msg = $"Stamina {(Stamina.Enabled ? $"{Stamina.Value:F0}/{Stamina.Max:F0}{(Stamina.Exhausted ? " (exhausted)" : "")}" : "off")} | "
                              + $"Light {(LightSense.Enabled ? $"{LightSense.Luminance:F3} (darkness {LightSense.Darkness:P0})" : "off")}";
                 Log.Msg(msg);
                 // The summary is both logged and sent as a notice, so it can be read outside the
