@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using LabFusion.Network;
 using LabFusion.Network.Serialization;
 using LabFusion.SDK.Modules;
@@ -69,8 +70,8 @@ namespace XenoCrawler
         /// presence packets in a row.
         /// </summary>
         private const float Expiry = 10f;
-        private static readonly System.Collections.Generic.Dictionary<byte, float> _seen =
-            new System.Collections.Generic.Dictionary<byte, float>();
+        private static readonly Dictionary<byte, float> _seen =
+            new Dictionary<byte, float>();
 
         public static void Mark(byte id) => _seen[id] = Time.time;
 
@@ -101,7 +102,7 @@ namespace XenoCrawler
     {
         protected override void OnHandleMessage(ReceivedMessage received)
         {
-            var _ = received.ReadData<PresenceData>();
+            received.ReadData<PresenceData>();
             if (received.Sender.HasValue)
             {
                 ModPresence.Mark(received.Sender.Value);
@@ -238,7 +239,7 @@ namespace XenoCrawler
             }
 
             // Host never overrides; pass host values to ServerPolicy
-            if (LabFusion.Network.NetworkInfo.IsHost)
+            if (NetworkInfo.IsHost)
             {
                 return;
             }
