@@ -30,6 +30,7 @@ public static class AmbushGrab
     private const float BelowRangeExtra = 1f;
 
     private const float ConfirmWindow = 1.2f;
+    private const float MaxHoldOffset = 1.2f;
     private const float RetryInterval = 0.3f;
     /// <summary>
     /// Gap at which a modded player's hold settles as a soft hold without waiting.
@@ -624,9 +625,9 @@ public static class AmbushGrab
             if (rig != null && rig.m_pelvis != null)
                 anchor = rig.m_pelvis.position;
         }
-        // The length is capped at 1.2 m, reusing ConfirmWindow. For example, an anchor 2 m off
-        // gives a 1.2 m offset in the same direction.
-        return Vector3.ClampMagnitude(anchor - target, ConfirmWindow);
+        // The length is capped at 1.2 m. For example, an anchor 2 m off gives a 1.2 m offset in the
+        // same direction.
+        return Vector3.ClampMagnitude(anchor - target, MaxHoldOffset);
     }
 
     // Players can only be soft-held if their client is modded - for clients

@@ -19,6 +19,7 @@ public static class IdleSway
     private static Vector3 _twitchAxis;
     private static float _twitchTimeLeft;
     private const float TwitchDuration = 0.15f;
+    private const float StickDeadzone = 0.15f;
 
     public static void FixedTick(float dt)
     {
@@ -27,7 +28,7 @@ public static class IdleSway
         if (!SurfaceCrawler.IsAttached || !CrawlSettings.IdleSway.Value) { _idle = 0f; return; }
         // A stick magnitude below 0.15 with no charge counts as still. Any input resets the timer
         // at once, which stops the sway.
-        _idle = CrawlInput.MoveStick.magnitude < TwitchDuration && CrawlInput.ChargeFraction <= 0f ? _idle + dt : 0f;
+        _idle = CrawlInput.MoveStick.magnitude < StickDeadzone && CrawlInput.ChargeFraction <= 0f ? _idle + dt : 0f;
         if (_idle < StartDelay) { return; }
         var rig = BoneLib.Player.RigManager != null ? BoneLib.Player.RigManager.physicsRig : null;
         var pelvis = rig != null && rig.torso != null ? rig.torso.rbPelvis : null;

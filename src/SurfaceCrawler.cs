@@ -28,11 +28,8 @@ public static partial class SurfaceCrawler
     private const float DropCooldown = 0.25f;
     private const float AirLatchWindow = 2f;
     private const float ScuttleDelay = 0.35f;
-    /// <summary>
-    /// Used both as a stick deadzone (0.15 of full tilt) and as the seconds both grips must stay
-    /// released before a drop.
-    /// </summary>
-    private const float CalmMomentumKeep = 0.15f;
+    private const float StickDeadzone = 0.15f;
+    private const float GripReleaseDropDelay = 0.15f;
     private const float MaxAssistAccel = 25f;
     private const float SettleTime = 0.6f;
     private const float GripSearchInterval = 0.1f;
@@ -132,7 +129,7 @@ public static partial class SurfaceCrawler
         if (!IsAttached && _settleTimer > 0f)
         {
             _settleTimer -= dt;
-            if (CrawlInput.MoveStick.magnitude < CalmMomentumKeep)
+            if (CrawlInput.MoveStick.magnitude < StickDeadzone)
                 StopLegSpin(RigBodies.Get(pr, ref _bodies), false);
             else
                 _settleTimer = 0f; // player input has taken over
@@ -153,7 +150,7 @@ public static partial class SurfaceCrawler
             // Counts only while both grips are released and no ambush grab is engaged. A release
             // shorter than 0.15 s never drops the player.
             _gripReleasedTimer = gripsReleased && !AmbushGrab.Engaged ? _gripReleasedTimer + dt : 0f;
-            if (_gripReleasedTimer > CalmMomentumKeep)
+            if (_gripReleasedTimer > GripReleaseDropDelay)
             {
                 ForceDetach(false, 0f, true);
                 return;
