@@ -49,19 +49,19 @@ public static partial class SurfaceCrawler
                 var rm = BoneLib.Player.RigManager;
                 if (rm != null && pr.m_head != null &&
                     SurfaceAssist.FindGripSurface(pr.m_head.position, grabHand.transform.position, rm.transform,
-                        out var gn, out var gp) &&
-                    Vector3.Dot(gn, Vector3.up) < wallThr)
+                        out var gripNormal, out var gripPoint) &&
+                    Vector3.Dot(gripNormal, Vector3.up) < wallThr)
                 {
-                    Attach(gn, gp);
+                    Attach(gripNormal, gripPoint);
                     return;
                 }
 
                 if (leftGrip && rightGrip && rm != null && pr.m_head != null &&
                     SurfaceAssist.FindGripSurface(pr.m_head.position, BoneLib.Player.RightHand.transform.position,
-                        rm.transform, out gn, out gp) &&
-                    Vector3.Dot(gn, Vector3.up) < wallThr)
+                        rm.transform, out gripNormal, out gripPoint) &&
+                    Vector3.Dot(gripNormal, Vector3.up) < wallThr)
                 {
-                    Attach(gn, gp);
+                    Attach(gripNormal, gripPoint);
                     return;
                 }
             }
@@ -106,10 +106,10 @@ public static partial class SurfaceCrawler
         _committed = false;
         _haveLastProbe = false; // attach from a fresh raycast, never a reused one
 
-        var l = LimbClearance.MeasureLegRest(BoneLib.Player.RigManager != null ? BoneLib.Player.RigManager.physicsRig : null);
+        var rest = LimbClearance.MeasureLegRest(BoneLib.Player.RigManager != null ? BoneLib.Player.RigManager.physicsRig : null);
         // An invalid measurement keeps the previous leg rest.
-        if (l.Valid)
-            LegRest = l;
+        if (rest.Valid)
+            LegRest = rest;
 
         // This also resets the filtered target, so the up-vector eases over
         // instead of inheriting whichever state ended last.

@@ -137,10 +137,10 @@ public static partial class SurfaceCrawler
         var correction = Vector3.ClampMagnitude(velocityError * 8f, LeapMaxAccel);
 
         // Cancel gravity on the bodies that still use it.
-        var gravUp = Physics.gravity;
+        var gravity = Physics.gravity;
         // Hands are left free. Only bodies that still have useGravity on get gravity cancelled.
         foreach (var rb in bodies.All)
             if (rb != null && !bodies.IsHand(rb))
-                rb.AddForce(correction + (rb.useGravity ? -gravUp : Vector3.zero), ForceMode.Acceleration);
+                rb.AddForce(correction + (rb.useGravity ? -gravity : Vector3.zero), ForceMode.Acceleration);
     }
 }

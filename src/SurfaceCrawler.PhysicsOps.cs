@@ -83,16 +83,16 @@ public static partial class SurfaceCrawler
             StopLegSpin(bodies, true);
             _settleTimer = SettleTime;
 
-            var anti = pushOff
+            var push = pushOff
                 ? SurfaceUp * (CrawlSettings.DropPush.Value + extraPush)
                 : Vector3.zero;
-            var anti2 = calm
+            var brake = calm
                 ? -(bodies.Pelvis != null ? bodies.Pelvis.velocity : Vector3.zero) * 0.85f
                 : Vector3.zero;
-            if (anti != Vector3.zero || anti2 != Vector3.zero)
+            if (push != Vector3.zero || brake != Vector3.zero)
                 foreach (var rb in bodies.All)
                     if (rb != null)
-                        rb.AddForce(anti2 + anti, ForceMode.VelocityChange);
+                        rb.AddForce(brake + push, ForceMode.VelocityChange);
         }
 
         RestoreGravity();

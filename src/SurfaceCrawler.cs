@@ -335,29 +335,29 @@ public static partial class SurfaceCrawler
         var planeRight = Vector3.Cross(up, planeForward);
 
         var stick = CrawlInput.MoveStick;
-        var payload = planeForward * stick.y + planeRight * stick.x;
+        var move = planeForward * stick.y + planeRight * stick.x;
         // Only vectors longer than 1 are normalized, so a full diagonal doesn't reach 1.41× speed
         // while partial tilt stays analog.
-        return payload.sqrMagnitude > 1f ? payload.normalized : payload;
+        return move.sqrMagnitude > 1f ? move.normalized : move;
     }
 
     // Normals and points of surfaces near the rig. Nearer hits weigh more.
     private static ProbeResult Probe(RigManager rm, PhysicsRig pr, Vector3 up, Vector3 moveDir, Vector3 planeForward)
     {
-        var box = new ProbeScan();
-        box.rm = rm;
-        box.up = up;
+        var scan = new ProbeScan();
+        scan.rm = rm;
+        scan.up = up;
 
         var probeDist = CrawlSettings.ProbeDistance.Value;
 
         // Infinity means the pelvis ray missed; ApplyBodyForces then skips the pull-in.
-        box.result = new ProbeResult { PelvisDistance = float.PositiveInfinity };
-        box.sum = Vector3.zero;
-        box.totalW = 0f;
-        box.bestW = 0f;
-        box.bestWallW = 0f;
+        scan.result = new ProbeResult { PelvisDistance = float.PositiveInfinity };
+        scan.sum = Vector3.zero;
+        scan.totalW = 0f;
+        scan.bestW = 0f;
+        scan.bestWallW = 0f;
 
-        box.wallThr = CrawlSettings.WallThreshold.Value;
+        scan.wallThr = CrawlSettings.WallThreshold.Value;
 
         var pelvis = pr.m_pelvis;
         var head = pr.m_head;
@@ -365,23 +365,23 @@ public static partial class SurfaceCrawler
 
         // Only this pelvis ray sets PelvisDistance. Body rays are weighted 1 at the pelvis and 0.6
         // at the head and feet.
-        box.Cast(pelvis.position, -box.up, probeDist, 1f, true, true);
-        box.Cast(head.position, -box.up, probeDist + 0.3f, 0.6f, true);
+        scan.Cast(pelvis.position, -scan.up, probeDist, 1f, true, true);
+        scan.Cast(head.position, -scan.up, probeDist + 0.3f, 0.6f, true);
         // The feet origin is raised 0.2 so the sphere doesn't start inside a surface the feet
         // touch.
-        box.Cast(feet.position + box.up * 0.2f, -box.up, 0.6f, 0.6f, true);
+        scan.Cast(feet.position + scan.up * 0.2f, -scan.up, 0.6f, 0.6f, true);
 
         var moving = moveDir.sqrMagnitude > 0.04f;
 
         // Corner foresight: lead rays toward where the body is heading report a surface that bends in ahead of it.
         // The best-scoring hit wins.
-        box.leadScore = 0f;
+        scan.leadScore = 0f;
 
         var pelvisBody = pr.torso != null ? pr.torso.rbPelvis : null;
         var speed = pelvisBody != null
             ? pelvisBody.velocity
             : Vector3.zero;
-        var horizSpeed = Vector3.ProjectOnPlane(speed, box.up)
+        var horizSpeed = Vector3.ProjectOnPlane(speed, scan.up)
             .magnitude;
 
         var latchReach = CrawlSettings.LatchReach.Value;
@@ -390,51 +390,51 @@ public static partial class SurfaceCrawler
         if (speed.sqrMagnitude > 2.25f)
         {
             var reach = latchReach + speed.magnitude * 0.15f;
-            box.Cast(pelvis.position, speed, reach, 1.3f, false);
+            scan.Cast(pelvis.position, speed, reach, 1.3f, false);
 
             // Lead rays run only while attached, inside the air-latch window, or with air latch
             // enabled.
             if (IsAttached || _airLatchTimer > 0f || CrawlSettings.AirLatch.Value)
-                box.CastLead(pelvis.position, speed, reach);
+                scan.CastLead(pelvis.position, speed, reach);
         }
 
         if (moving)
         {
             var sweepOrigin = pelvis.position + moveDir.normalized * 0.4f;
-            var sumBefore = box.sum;
-            box.Cast(sweepOrigin, -box.up, probeDist, 0.8f, true);
+            var sumBefore = scan.sum;
+            scan.Cast(sweepOrigin, -scan.up, probeDist, 0.8f, true);
             // An unchanged sum means the step-ahead ray found nothing that counted.
-            if (box.sum == sumBefore)
+            if (scan.sum == sumBefore)
             {
                 // Nothing under the step ahead: look back under the edge for the surface that turns down.
-                box.Cast(sweepOrigin - box.up * (probeDist * 0.7f), -moveDir.normalized, 0.7f, 1.4f, false);
+                scan.Cast(sweepOrigin - scan.up * (probeDist * 0.7f), -moveDir.normalized, 0.7f, 1.4f, false);
                 if (IsAttached)
-                    box.CastLead(sweepOrigin - box.up * (probeDist * 0.7f), -moveDir, 0.7f);
+                    scan.CastLead(sweepOrigin - scan.up * (probeDist * 0.7f), -moveDir, 0.7f);
             }
 
-            box.Cast(pelvis.position, moveDir.normalized, latchReach, 1.3f, false);
+            scan.Cast(pelvis.position, moveDir.normalized, latchReach, 1.3f, false);
 
             if (IsAttached && CrawlSettings.Corners.Value != CornerMode.GripOnly)
             {
                 // For example, moving at 2 m/s along the surface gives a 1.0 m reach.
                 var bodyReach = 0.6f + horizSpeed * 0.2f;
-                box.CastLead(pelvis.position, moveDir, bodyReach);
-                box.CastLead(head.position, moveDir, bodyReach);
-                box.CastLead(feet.position + box.up * 0.15f, moveDir, bodyReach);
+                scan.CastLead(pelvis.position, moveDir, bodyReach);
+                scan.CastLead(head.position, moveDir, bodyReach);
+                scan.CastLead(feet.position + scan.up * 0.15f, moveDir, bodyReach);
             }
         }
 
-        box.Cast(head.position, planeForward, 0.5f, 0.4f, false); // looking at a wall close by
+        scan.Cast(head.position, planeForward, 0.5f, 0.4f, false); // looking at a wall close by
 
-        ProbeHand(BoneLib.Player.LeftHand, CrawlInput.LeftGrip, head, box.up, box.Cast);
-        ProbeHand(BoneLib.Player.RightHand, CrawlInput.RightGrip, head, box.up, box.Cast);
+        ProbeHand(BoneLib.Player.LeftHand, CrawlInput.LeftGrip, head, scan.up, scan.Cast);
+        ProbeHand(BoneLib.Player.RightHand, CrawlInput.RightGrip, head, scan.up, scan.Cast);
 
         // If the hits largely cancel, for example two opposing walls of equal weight, the sum is
         // 35% of the total weight or less and up is used instead of a noisy average.
-        if (box.result.Any)
-            box.result.Normal = box.sum.magnitude > box.totalW * 0.35f ? box.sum.normalized : box.up;
+        if (scan.result.Any)
+            scan.result.Normal = scan.sum.magnitude > scan.totalW * 0.35f ? scan.sum.normalized : scan.up;
 
-        return box.result;
+        return scan.result;
     }
 
     // "Is there actual geometry under my feet right now?" - only walkable floor, within a short reach of the feet
@@ -700,7 +700,7 @@ public static partial class SurfaceCrawler
     }
 
     /// <summary>
-    /// Matches ProbeScan.Cast so ProbeHand can take box.Cast.
+    /// Matches ProbeScan.Cast so ProbeHand can take scan.Cast.
     /// </summary>
     private delegate void CastFn(Vector3 origin, Vector3 dir, float maxDist, float weight, bool isBody, bool isPelvis = false);
 
