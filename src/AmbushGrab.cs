@@ -255,7 +255,7 @@ public static class AmbushGrab
             return;
         // Pressed while the other hand is already holding this same target,
         // or right on it: a wrap-up, not a new grab - ride it out.
-        if (JustGrab(h, hand, t))
+        if (IsWrapUp(h, hand, t))
             return;
         Begin(h, hand, t);
     }
@@ -263,7 +263,7 @@ public static class AmbushGrab
     /// <summary>A press that's really a wrap-up of what's already held: the target is
     /// part of what the other hand holds, the victim just let go of, or already
     /// within reach of this hand.</summary>
-    private static bool JustGrab(Hold h, Hand hand, Target t)
+    private static bool IsWrapUp(Hold h, Hand hand, Target t)
     {
         var part = t.Collider.transform;
         var other = ReferenceEquals(h, _left) ? _right : _left;
@@ -378,14 +378,13 @@ public static class AmbushGrab
         if (pelvis == null)
             return false;
 
-        // "head" here is the pelvis centre of mass.
-        var head = pelvis.worldCenterOfMass;
+        var pelvisCom = pelvis.worldCenterOfMass;
         var up = SurfaceCrawler.SurfaceUp;
         float radius = CrawlSettings.DescendReach.Value + BelowRangeExtra;
         // The sphere sits half a radius out from the surface. For example, with reach 2 the radius
         // is 3 and the centre is 1.5 m off the pelvis along the surface normal. A free distance of
         // 0 applies the 70° cone to everything.
-        return FindTargetFrom(head + up * (radius * 0.5f), radius, head, up,
+        return FindTargetFrom(pelvisCom + up * (radius * 0.5f), radius, pelvisCom, up,
             BelowAngle, 0f, ScoreMode.Below, out best);
     }
 
@@ -420,20 +419,19 @@ public static class AmbushGrab
             return false;
         var playerT = player.transform;
 
-        var me = center;
         var up = SurfaceCrawler.SurfaceUp;
         var surfacePoint = SurfaceCrawler.SurfacePoint;
         bool playerMode = Main.FusionPresent && CrawlSettings.GrabPlayers.Value && ServerPolicy.PlayerGrabAllowed;
 
         float bestScore = float.MaxValue;
         bool found = false;
-        foreach (var c in Physics.OverlapSphere(me, radius, ~0, QueryTriggerInteraction.Ignore))
+        foreach (var c in Physics.OverlapSphere(center, radius, ~0, QueryTriggerInteraction.Ignore))
         {
             // Only colliders on a rigidbody, and not on your own rig.
             if (c == null || c.attachedRigidbody == null || c.transform.IsChildOf(playerT))
                 continue;
-            var p = c.ClosestPoint(me);
-            float d = (p - me).magnitude;
+            var p = c.ClosestPoint(center);
+            float d = (p - center).magnitude;
             // A near-zero aim vector gives angle 0, which passes any cone.
             float angle = aim.sqrMagnitude > 0.0001f ? Vector3.Angle(aim, p - head) : 0f;
 
@@ -593,12 +591,12 @@ public static class AmbushGrab
         var surface = col.ClosestPoint(handPos);
         var outward = handPos - surface;
         Vector3 dir;
-        float hand;
+        float gap;
         if (outward.sqrMagnitude > 1e-6f)
         {
             dir = outward.normalized;
             // For example, a hand 0.10 m from the surface gives a gap of 0.10 - 0.06 = 0.04.
-            hand = outward.magnitude - HandRadius;
+            gap = outward.magnitude - HandRadius;
         }
         else
         {
@@ -606,11 +604,11 @@ public static class AmbushGrab
             var fromCenter = handPos - col.bounds.center;
             dir = fromCenter.sqrMagnitude > 1e-6f ? fromCenter.normalized : -_planeUp;
             surface = col.ClosestPoint(handPos + dir * (col.bounds.extents.magnitude + 0.1f));
-            hand = -Vector3.Distance(surface, handPos) - HandRadius;
+            gap = -Vector3.Distance(surface, handPos) - HandRadius;
         }
 
         h.ContactPoint = surface + dir * HandRadius;
-        return hand;
+        return gap;
     }
 
     /// <summary>Offset from the contact point to the target anchor, captured at the
@@ -818,9 +816,9 @@ public static class AmbushGrab
         var handVel = handRb != null ? handRb.velocity : Vector3.zero;
         // For example, a victim weight of 0.25 lifts 0.75 of gravity off their body. Under a
         // native grip pullScale is 0, leaving only lift and damping.
-        float vw = 1f - Mathf.Clamp01(CrawlSettings.VictimWeight.Value);
+        float liftScale = 1f - Mathf.Clamp01(CrawlSettings.VictimWeight.Value);
         WholeBodyCarry(h.Body, h.Part, handPos + h.Offset, CrawlSettings.AmbushPullStrength.Value,
-                       h.Native ? 0f : 1f, vw, anchorVel: handVel, swingDamp: 1.5f);
+                       h.Native ? 0f : 1f, liftScale, anchorVel: handVel, swingDamp: 1.5f);
     }
 
     private static readonly List<Collider> _myColliders = new();
@@ -853,7 +851,7 @@ public static class AmbushGrab
 
     private static float Height(Vector3 p) => Vector3.Dot(p - _planePoint, _planeUp);
 
-    /// <summary>Called from SurfaceCrawler.ApplyForces each FixedUpdate.</summary>
+    /// <summary>Called from SurfaceCrawler.ApplyBodyForces each FixedUpdate.</summary>
     internal static void ApplyHang(RigBodies bodies, Vector3 moveDir, float dt)
     {
         if (_hang == HangState.None || bodies == null || bodies.Pelvis == null)
@@ -872,7 +870,7 @@ public static class AmbushGrab
 
         // The planar reference follows you while you steer; a released stick
         // freezes it where you are.
-        float k = 2f * Mathf.Sqrt(HangStiffness);
+        float damping = 2f * Mathf.Sqrt(HangStiffness);
         float cap = CrawlSettings.MaxDescend.Value;
         if (!still)
         {
@@ -892,7 +890,7 @@ public static class AmbushGrab
         if (_hang == HangState.Rising)
         {
             _riseTime += dt;
-            applied = n * (HangStiffness * (_restHeight - h) - k * vy);
+            applied = n * (HangStiffness * (_restHeight - h) - damping * vy);
             // The rise ends within 8 cm of rest once 0.3 s have passed, or after 2.5 s regardless.
             bool settled = (heightErr < RiseDone && _riseTime > 0.3f) || _riseTime > RiseTimeout;
             if (settled)
@@ -907,22 +905,22 @@ public static class AmbushGrab
             var reachSpeed = CrawlSettings.DescendSpeed.Value;
             // For example, a contact 0.4 m further out gives 0.4 * 2.5 = 1 m/s, clamped to
             // ±DescendSpeed.
-            float dir = Mathf.Clamp(Vector3.Dot(handDelta, n) * DescendGain, -reachSpeed, reachSpeed);
-            if (dir < 0f)
-                dir = Mathf.Max(dir, -0.15f); // a whisper up: contact, not an endless lift
-            if (heightErr >= cap && dir > 0f)
+            float descendVel = Mathf.Clamp(Vector3.Dot(handDelta, n) * DescendGain, -reachSpeed, reachSpeed);
+            if (descendVel < 0f)
+                descendVel = Mathf.Max(descendVel, -0.15f); // a whisper up: contact, not an endless lift
+            if (heightErr >= cap && descendVel > 0f)
             {
                 // Past the cap, depth is pulled back instead. For example, 0.1 m beyond it gives
                 // -0.4 m/s.
-                dir = (cap - heightErr) * 4f;
+                descendVel = (cap - heightErr) * 4f;
                 _atMaxDepth = true;
             }
 
             // Never rise past the rest height.
-            if (heightErr <= 0f && dir < 0f)
-                dir = -heightErr * 4f;
+            if (heightErr <= 0f && descendVel < 0f)
+                descendVel = -heightErr * 4f;
 
-            applied = n * ((dir - vy) * VelocityGain);
+            applied = n * ((descendVel - vy) * VelocityGain);
 
             // Planar help toward the contact, only while the stick is released,
             // kept within reach of where the hang started.
@@ -970,7 +968,7 @@ public static class AmbushGrab
                 if (_holdHeight > _restHeight)
                     riseVel = -speed;
             }
-            applied = n * (HangStiffness * (_holdHeight - h) - k * (vy - riseVel));
+            applied = n * (HangStiffness * (_holdHeight - h) - damping * (vy - riseVel));
 
             // Holding: brake planar velocity and pull back toward the anchor so you
             // don't slide off while dangling (the ceiling move force is off).
