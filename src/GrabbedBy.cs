@@ -106,10 +106,10 @@ public static class GrabbedBy
         if (!IsFinite(pelvis.position) || !IsFinite(pelvis.velocity) || pelvis.velocity.magnitude > MaxSafeSpeed)
         {
             Main.Log.Warning("Grabbed: body moving too fast - releasing to keep you safe.");
-            foreach (var m in RigBodies.Get(rig, ref _bodies).All)
+            foreach (var rb in RigBodies.Get(rig, ref _bodies).All)
             {
-                if (m != null && !m.isKinematic)
-                { m.velocity = Vector3.ClampMagnitude(IsFinite(m.velocity) ? m.velocity : Vector3.zero, 2f); }
+                if (rb != null && !rb.isKinematic)
+                { rb.velocity = Vector3.ClampMagnitude(IsFinite(rb.velocity) ? rb.velocity : Vector3.zero, 2f); }
             }
             Release();
             return;

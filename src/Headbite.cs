@@ -9,7 +9,7 @@ using BoneLib.Notifications;
 namespace XenoCrawler;
 
 /// <summary>
-/// OPTIONAL: the headbite strike. Fired by the bite button, by pulling both triggers, or by a quick
+/// The headbite strike. Fired by the bite button, by pulling both triggers, or by a quick
 /// forward thrust of the head, depending on the input mode; it kills the nearest NPC or permitted
 /// remote player in front of the head.
 /// </summary>
@@ -86,8 +86,8 @@ public static class Headbite
         // The press is consumed every frame, even without a head or permission, so a press is
         // never carried over to a later frame.
         bool pressed = PressedBite();
-        var ch = BoneLib.Player.ControllerRig;
-        var head = ch != null && ch.headset != null ? ch.headset.transform : null;
+        var controllerRig = BoneLib.Player.ControllerRig;
+        var head = controllerRig != null && controllerRig.headset != null ? controllerRig.headset.transform : null;
         if (head == null) { _haveLast = false; return; }
 
         if (pressed && CanBite)

@@ -220,7 +220,7 @@ namespace XenoCrawler
             }
 
             var player = e.Player;
-            var pose = player != null ? player.RigPose : null;  
+            var pose = player != null ? player.RigPose : null;
             if (pose == null || pose.PelvisPose == null)
             {
                 return;
@@ -233,11 +233,11 @@ namespace XenoCrawler
             }
 
             // Target rotation from the synced pose; damping against the synced angular velocity
-            var current = pose.PelvisPose.Rotation;
+            var target = pose.PelvisPose.Rotation;
             // 2·√400 = 40.
-            var kick = 2f * Mathf.Sqrt(RotStiffness); // critical damping
+            var damping = 2f * Mathf.Sqrt(RotStiffness); // critical damping
 
-            var err = current * Quaternion.Inverse(pelvis.rotation);
+            var err = target * Quaternion.Inverse(pelvis.rotation);
             err.ToAngleAxis(out var errDeg, out var errAxis);
             // A degenerate axis, as from a near-zero error, is skipped so that no NaN or infinite
             // torque reaches the body.
@@ -256,7 +256,7 @@ namespace XenoCrawler
             // Example: a 30° error gives 0.524 rad · 400 ≈ 209 rad/s². This is then clamped to 200
             // before damping is considered.
             var torque = errAxis.normalized * (errDeg * Mathf.Deg2Rad * RotStiffness)
-                         - (pelvis.angularVelocity - pose.PelvisPose.AngularVelocity) * kick;
+                         - (pelvis.angularVelocity - pose.PelvisPose.AngularVelocity) * damping;
             pelvis.AddTorque(Vector3.ClampMagnitude(torque, MaxAngularAccel), ForceMode.Acceleration);
         }
 
@@ -276,8 +276,8 @@ namespace XenoCrawler
             // Stop leftover spin of the feet and knee so the legs do not keep twisting after the crawl
             if (e.Bodies != null)
             {
-                var legs = e.Bodies.Feet;
-                if (legs != null) legs.angularVelocity = Vector3.zero;
+                var feet = e.Bodies.Feet;
+                if (feet != null) feet.angularVelocity = Vector3.zero;
                 var knee = e.Bodies.Knee;
                 if (knee != null) knee.angularVelocity = Vector3.zero;
             }
