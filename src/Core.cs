@@ -486,8 +486,8 @@ public static class SurfaceAssist
         // Takes the median of the three bound sizes, so only one thin axis is tolerated. A 2 x 0.1
         // x 1.5 wall gives 1.5 and counts as major; a 0.1 x 3 x 0.1 pole gives 0.1 and counts as
         // minor.
-        float m = Mathf.Max(Mathf.Min(s.x, s.y), Mathf.Min(Mathf.Max(s.x, s.y), s.z));
-        v = m >= MajorSize;
+        float median = Mathf.Max(Mathf.Min(s.x, s.y), Mathf.Min(Mathf.Max(s.x, s.y), s.z));
+        v = median >= MajorSize;
         _major[c.Pointer] = v;
         return v;
     }
