@@ -22,7 +22,6 @@ static class Program
     const float Dt = 0.02f;
     const float WalkSpeed = 2.5f;
     const float HandSpeed = 20f;
-    static readonly Vector3 HeadRest = new Vector3(0f, Rig.PelvisHeight, 0f) + Rig.HeadRest;
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     static bool _fusion;
@@ -340,7 +339,7 @@ static class Program
     {
         var root = _rig.Playspace;
         root.position = _rig.Pelvis.position - root.rotation * new Vector3(0f, Rig.PelvisHeight, 0f);
-        _rig.Headset.localPosition = HeadRest + _lean;
+        _rig.Headset.localPosition = Rig.HeadsetRest + _lean;
         _rig.Headset.localRotation = Quaternion.Euler(-_pitch, _yaw, 0f);
         var head = _rig.Headset;
         Place(_rig.LeftController.transform, head.position + head.rotation * _offsetL, head.rotation);

@@ -23,7 +23,9 @@ sealed class Rig
     public const float PelvisHeight = 0.85f;
     // Where each limb rests from the pelvis, in the rig's axes.
     static readonly Vector3 FeetRest = new Vector3(0f, 0.1f - PelvisHeight, 0f), KneeRest = new Vector3(0f, -0.4f, 0f);
-    public static readonly Vector3 HeadRest = new Vector3(0f, 0.65f, 0f);
+    static readonly Vector3 HeadRest = new Vector3(0f, 0.65f, 0f);
+    // Where the headset rests in the playspace, whose origin is the feet point.
+    public static readonly Vector3 HeadsetRest = new Vector3(0f, PelvisHeight, 0f) + HeadRest;
     static readonly Vector3 HandRestL = new Vector3(-0.3f, 0f, 0f), HandRestR = new Vector3(0.3f, 0f, 0f);
 
     public const int Layer = 8;          // not in the mod's surface mask
@@ -113,7 +115,7 @@ sealed class Rig
         ControllerRig.vrRoot = playspace;
 
         var headset = Child("Headset", Playspace);
-        headset.transform.localPosition = new Vector3(0f, PelvisHeight, 0f) + HeadRest;
+        headset.transform.localPosition = HeadsetRest;
         Headset = headset.transform;
         ControllerRig.headset = Headset;
         ControllerRig.m_head = Headset;
