@@ -298,9 +298,9 @@ namespace XenoCrawler
             LegFriction.Disable(e.Friction);
         }
 
-        // All remote spiders removed (level change/disconnect)
         public static int Count => _entries.Count;
 
+        // All remote spiders removed (level change/disconnect)
         public static void Clear()
         {
             foreach (var e in _entries.Values)
